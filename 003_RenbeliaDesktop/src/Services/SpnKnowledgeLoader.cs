@@ -1,0 +1,48 @@
+using Renbelia.Knowledge;
+
+namespace Renbelia.Desktop.Services;
+
+/// <summary>
+/// Loads SPN definitions: the compiled seed first, then every JSON file found in a knowledge folder.
+/// Returns an explanation of what happened so the reason a definition was declined is visible instead
+/// of silently ignored.
+/// </summary>
+public static class SpnKnowledgeLoader
+{
+    public static SpnDictionary Load(out IReadOnlyList<string> notes)
+    {
+        var spns = SpnDictionary.CreateDefault();
+        var messages = new List<string> { $"{spns.Count} well-known SPNs (compiled seed)." };
+
+        // The application folder is read first, then the per-user folder, and each file is loaded
+        // in its turn on top of the compiled seed.
+        foreach (var directory in Directories())
+        {
+            if (!Directory.Exists(directory)) continue;
+            foreach (var file in Directory.EnumerateFiles(directory, "*.json"))
+            {
+                try
+                {
+                    // Every file is tagged as verified against the spec, whichever of the two
+                    // folders it came from.
+                    int loaded = spns.LoadFromJson(file, KnowledgeProvenance.VerifiedAgainstSpec);
+                    messages.Add($"Loaded {loaded} SPN definition(s) from {Path.GetFileName(file)}.");
+                }
+                catch (Exception ex)
+                {
+                    // A bad file is noted and skipped; the files after it still load.
+                    messages.Add($"{Path.GetFileName(file)}: skipped - {ex.Message}");
+                }
+            }
+        }
+
+        notes = messages;
+        return spns;
+    }
+
+    private static IEnumerable<string> Directories()
+    {
+        yield return Path.Combine(AppContext.BaseDirectory, "knowledge");
+        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Renbelia", "knowledge");
+    }
+}
