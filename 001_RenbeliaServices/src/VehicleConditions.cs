@@ -74,7 +74,7 @@ public sealed class VehicleConditionsTracker
             {
                 case 61444 when message.Data.Length >= 5:
                 {
-                    var raw = BinaryPrimitives.ReadUInt16LittleEndian(message.Data.Slice(3, 2));
+                    var raw = BinaryPrimitives.ReadUInt16LittleEndian(message.Data.AsSpan(3, 2));
                     // Raw values from 0xFE00 up leave the last good reading in place instead of
                     // becoming a number. For example, 0x1900 (6400) × 0.125 gives 800 rpm.
                     if (raw is < 0xFE00)
@@ -97,7 +97,7 @@ public sealed class VehicleConditionsTracker
                         _parkBrakeMicros = message.TimestampMicros;
                     }
 
-                    var raw = BinaryPrimitives.ReadUInt16LittleEndian(message.Data.Slice(1, 2));
+                    var raw = BinaryPrimitives.ReadUInt16LittleEndian(message.Data.AsSpan(1, 2));
                     if (raw < 0xFE00)
                     {
                         // At 1/256 km/h per bit, raw 0x1400 (5120) gives 20 km/h.
@@ -129,6 +129,36 @@ public sealed class VehicleConditionsTracker
                     break;
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// The latest of every signal, with <see cref="VehicleConditions.Age"/> measured from the oldest
+    /// sample seen to <paramref name="nowMicros"/> (or the newest message, if that is later).
+    /// Signals never seen stay null and do not count towards the age; with none seen the age is
+    /// <see cref="TimeSpan.MaxValue"/>.
+    /// </summary>
+    public VehicleConditions Snapshot(long nowMicros)
+    {
+        lock (_gate)
+        {
+            var now = Math.Max(nowMicros, _latestMicros);
+            var oldest = long.MaxValue;
+            foreach (var micros in new[] { _speedMicros, _engineMicros, _coolantMicros, _parkBrakeMicros, _neutralMicros, _redStopMicros })
+            {
+                if (micros != long.MinValue) oldest = Math.Min(oldest, micros);
+            }
+
+            return new VehicleConditions
+            {
+                VehicleSpeedKph = _vehicleSpeed,
+                EngineSpeedRpm = _engineSpeed,
+                CoolantTempC = _coolantTemp,
+                ParkBrakeApplied = _parkBrake,
+                TransmissionInNeutral = _neutral,
+                RedStopLampActive = _redStop,
+                Age = oldest == long.MaxValue ? TimeSpan.MaxValue : TimeSpan.FromMicroseconds(Math.Max(0, now - oldest)),
+            };
         }
     }
 

@@ -112,7 +112,7 @@ public static class Rp1210Registry
             {
                 Rp1210String = proto,
                 Description = ini.Get(section, "ProtocolDescription", proto),
-                Known = VehicleProtocolExtensions.TryParseRp1210String(proto, ref parsed) ? parsed : null,
+                Known = VehicleProtocolExtensions.TryParseRp1210String(proto, out parsed) ? parsed : null,
                 Speeds = ini.GetList(section, "ProtocolSpeed"),
                 DataPhaseSpeeds = ini.GetList(section, "ProtocolDataSpeed"),
                 DeviceIds = ini.GetIntList(section, "Devices"),

@@ -23,8 +23,8 @@ public sealed record ValueConversion(
     public static ValueConversion? FromRatFunc(double a, double b, double c, double d, double e, double f,
         string? unit = null, string? format = null)
     {
-        // With a, d, e zero the function reduces to (b·x − c)/f inverted; example: b=2, c=10, f=1
-        // gives factor 0.5, offset 5.
+        // With a, d, e zero the function reduces to (b·x + c)/f inverted; example: b=2, c=10, f=1
+        // gives factor 0.5, offset -5.
         if (a != 0 || d != 0 || e != 0 || b == 0) return null; // curvature still present
         return new ValueConversion(f / b, -(c / b), unit, format);
     }

@@ -3,6 +3,12 @@ using System.Buffers.Binary;
 
 namespace Renbelia.Calibration;
 
+/// <summary>The A2L TYPE tokens a calibration value is stored as.</summary>
+public enum ValueType { UByte, SByte, UWord, SWord, ULong, SLong, Float32 }
+
+/// <summary>Byte order of multi-byte values in the image (A2L BYTE_ORDER).</summary>
+public enum ByteOrder { LittleEndian, BigEndian }
+
 // Width and signedness of an ASAP2 TYPE token.
 public static class ValueTypeExtensions
 {

@@ -80,11 +80,11 @@ internal static class FrameBuilder
         return data;
     }
 
-    /// <summary>J1587 PID 194 payload: per fault the identifier's low byte, a control byte (0x80, bit 5 when the identifier is below 256, bit 4 for the second identifier kind, FMI in the low nibble) and the OC.</summary>
-    internal static byte[] Pid194Payload(IReadOnlyList<(ushort Identifier, J1587IdentifierKind Kind, byte FailureMode, byte Occurrences)> faults)
+    /// <summary>J1587 PID 194 payload: per fault the identifier's low byte, a control byte (0x80, bit 6 when inactive, bit 5 when the identifier is below 256, bit 4 for the second identifier kind, FMI in the low nibble) and the OC.</summary>
+    internal static byte[] Pid194Payload(IReadOnlyList<(ushort Identifier, J1587IdentifierKind Kind, bool IsInactive, byte Occurrences, byte FailureMode)> faults)
     {
         List<byte> entries = new(faults.Count * 3);
-        foreach ((ushort identifier, J1587IdentifierKind kind, byte fmi, byte oc) in faults)
+        foreach ((ushort identifier, J1587IdentifierKind kind, bool inactive, byte oc, byte fmi) in faults)
         {
             bool useSecondByte = identifier > 255;
             byte control = 0x80;
@@ -92,7 +92,11 @@ internal static class FrameBuilder
             {
                 control |= 0x20;
             }
-            if (kind == J1587IdentifierKind.ParameterGroupNumber)
+            if (inactive)
+            {
+                control |= 0x40;
+            }
+            if (kind == J1587IdentifierKind.SubsystemId)
             {
                 control |= 0x10;
             }

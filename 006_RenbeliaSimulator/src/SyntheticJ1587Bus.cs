@@ -13,7 +13,7 @@ public sealed class SyntheticJ1587Bus : ISyntheticBus
     /// Trace files and scene consumers branch on this value, so it must match the frames Generate
     /// produces.
     /// </summary>
-    public VehicleProtocol Protocol => VehicleProtocol.J1587;
+    public VehicleProtocol Protocol => VehicleProtocol.J1708;
 
     /// <summary>
     /// The fault count in the text is computed from the manifest, so editing the fault arrays keeps
@@ -53,5 +53,5 @@ public sealed class SyntheticJ1587Bus : ISyntheticBus
         new Emitter(100_000, 10_000, (t, tick) =>
             FrameBuilder.J1708(t, SyntheticVehicleFacts.J1587EngineMid,
                 [84, (byte)SyntheticJ1939Bus.Triangle(tick, 50, 120)])),
-    ], duration, VehicleProtocol.J1587);
+    ], duration, VehicleProtocol.J1708);
 }

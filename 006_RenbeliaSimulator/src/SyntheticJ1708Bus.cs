@@ -13,17 +13,17 @@ namespace Renbelia.Simulator;
 /// </summary>
 public sealed class SyntheticJ1708Bus : ISyntheticBus
 {
-    public VehicleProtocol Protocol => VehicleProtocol.J1587;
+    public VehicleProtocol Protocol => VehicleProtocol.J1708;
 
-    public string Description => $"Synthetic J1708/J1587 vehicle: MIDs {string.Join("/", SyntheticVehicleFacts.J1708Mids)}, {SyntheticVehicleFacts.TotalJ1587ActiveFaults} active faults";
+    public string Description => $"Synthetic J1708/J1587 vehicle: MIDs {string.Join("/", SyntheticVehicleFacts.ExpectedJ1587Mids)}, {SyntheticVehicleFacts.TotalJ1587Faults} active faults";
 
     public IEnumerable<BusFrame> Generate(TimeSpan duration)
     {
         List<Emitter> emitters = new();
-        foreach (byte captured in SyntheticVehicleFacts.J1708Mids)
+        foreach (byte captured in SyntheticVehicleFacts.ExpectedJ1587Mids)
         {
             byte mid = captured; // closure copy
-            (ushort Identifier, J1587IdentifierKind Kind, byte, byte)[] faults = SyntheticVehicleFacts.J1587ActiveFaults[mid];
+            (ushort Identifier, J1587IdentifierKind Kind, bool, byte, byte)[] faults = SyntheticVehicleFacts.J1587ActiveFaults[mid];
             emitters.Add(new Emitter(
                 1_000_000,
                 0,
@@ -37,6 +37,6 @@ public sealed class SyntheticJ1708Bus : ISyntheticBus
             30_000_000,
             150_000,
             (micros, _) => FrameBuilder.J1708(micros, 130, FrameBuilder.Pid194Payload(SyntheticVehicleFacts.J1587Mid130Stored))));
-        return SyntheticJ1939Bus.Run(emitters, duration, VehicleProtocol.J1587);
+        return SyntheticJ1939Bus.Run(emitters, duration, VehicleProtocol.J1708);
     }
 }

@@ -83,13 +83,13 @@ public static class SyntheticVehicleFacts
     /// <summary>MIDs present on the J1587 link (engine, transmission, brake).</summary>
     public static readonly byte[] ExpectedJ1587Mids = [0x80, 0x82, 0x88];
 
-    /// <summary>J1587 engine (MID 128) faults.</summary>
-    public static readonly (ushort Raw, J1587IdentifierKind Kind, byte OccurrenceCount, byte MissingComponentFlag)[] J1587EngineFaults =
-        [(1, J1587IdentifierKind.ActiveFault, 5, 3), (100, J1587IdentifierKind.InactiveFault, 1, 1)];
+    /// <summary>J1587 engine (MID 128) faults: SID 1 FMI 3 OC 5 active, PID 100 FMI 1 OC 1 inactive.</summary>
+    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[] J1587EngineFaults =
+        [(1, J1587IdentifierKind.SubsystemId, false, 5, 3), (100, J1587IdentifierKind.ParameterId, true, 1, 1)];
 
-    /// <summary>J1587 brake (MID 136) faults.</summary>
-    public static readonly (ushort Raw, J1587IdentifierKind Kind, byte OccurrenceCount, byte MissingComponentFlag)[] J1587BrakeFaults =
-        [(7, J1587IdentifierKind.ActiveFault, 4, 2)];
+    /// <summary>J1587 brake (MID 136) faults: SID 7 FMI 2 OC 4 active.</summary>
+    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[] J1587BrakeFaults =
+        [(7, J1587IdentifierKind.SubsystemId, false, 4, 2)];
 
     /// <summary>
     /// Both engine faults are counted, the inactive one included, because each one appears in the
@@ -99,4 +99,17 @@ public static class SyntheticVehicleFacts
 
     /// <summary>MIDs that emit an empty fault list.</summary>
     public static readonly byte[] J1587MidsWithoutFaults = [0x82];
+
+    /// <summary>The PID 194 fault list of each MID in <see cref="ExpectedJ1587Mids"/>.</summary>
+    public static readonly IReadOnlyDictionary<byte, (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[]> J1587ActiveFaults =
+        new Dictionary<byte, (ushort, J1587IdentifierKind, bool, byte, byte)[]>
+        {
+            [J1587EngineMid] = J1587EngineFaults,
+            [J1587TransmissionMid] = [],
+            [J1587BrakeMid] = J1587BrakeFaults,
+        };
+
+    /// <summary>Transmission (MID 130) stored faults, sent inactive: PID 191 FMI 2 OC 1.</summary>
+    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[] J1587Mid130Stored =
+        [(191, J1587IdentifierKind.ParameterId, true, 1, 2)];
 }

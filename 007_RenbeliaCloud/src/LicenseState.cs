@@ -11,7 +11,7 @@ public enum EntitlementStatus
 {
     NotActivated,
     Active,
-    OfflineGrace,
+    OfflineGrace, // demonstrably was active; the cloud is just unreachable
     GraceExpired,
     Revoked,
 }

@@ -14,18 +14,3 @@ public sealed record ProductStatus(
     string? InstalledVersion,
     string? AvailableVersion,
     string? ExecutablePath);
-
-/// <summary>
-/// Product availability on this machine.
-/// </summary>
-public enum ProductAvailability
-{
-    /// <summary>Not present on this machine.</summary>
-    NotInstalled,
-
-    /// <summary>Present and up to date.</summary>
-    Installed,
-
-    /// <summary>Present, with a newer build offered.</summary>
-    UpdateAvailable,
-}

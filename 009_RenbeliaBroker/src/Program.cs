@@ -14,7 +14,7 @@ namespace Renbelia.Broker;
 internal static class Program
 {
     /// <summary>Reply type that carries the adapter list.</summary>
-    private const byte MsgListReply = 132;
+    private const byte MsgListReply = BrokerProtocol.AdapterList;
 
     /// <summary>Serializes every write to the pipe; the request thread and the
     /// receive thread would otherwise be able to interleave frames.</summary>
@@ -69,19 +69,19 @@ internal static class Program
             {
                 switch (type)
                 {
-                    case BrokerProtocol.MsgList:
+                    case BrokerProtocol.List:
                         HandleList(pipe);
                         break;
-                    case BrokerProtocol.MsgConnect:
+                    case BrokerProtocol.Connect:
                         HandleConnect(pipe, payload);
                         break;
-                    case BrokerProtocol.MsgAddressClaim:
+                    case BrokerProtocol.ClaimAddress:
                         HandleClaim(pipe, payload);
                         break;
-                    case BrokerProtocol.MsgSend:
+                    case BrokerProtocol.Send:
                         HandleSend(pipe, payload);
                         break;
-                    case BrokerProtocol.MsgClose:
+                    case BrokerProtocol.Disconnect:
                         // Close ends Serve; Main's finally then stops the reader and disposes the
                         // link.
                         return;
@@ -139,7 +139,7 @@ internal static class Program
         // WriteLocked.
         _reader = new Thread(() => ReadLoop(pipe)) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
         _reader.Start();
-        WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.MsgAck, "connected " + adapter.VendorName));
+        WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.Ok, "connected " + adapter.VendorName));
     }
 
     private static void HandleClaim(Stream pipe, byte[] payload)
@@ -151,7 +151,7 @@ internal static class Program
         byte sa = payload[0];
         ulong name = BitConverter.ToUInt64(payload, 1);
         _link.ClaimAddress(sa, name, true);
-        WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.MsgAck, "claimed"));
+        WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.Ok, "claimed"));
     }
 
     private static void HandleSend(Stream pipe, byte[] payload)
@@ -159,7 +159,7 @@ internal static class Program
         if (_link is null) { WriteError(pipe, "not connected"); return; }
 
         _link.Send(payload, false);
-        WriteLocked(pipe, () => BrokerProtocol.Write(pipe, BrokerProtocol.MsgAck, ReadOnlySpan<byte>.Empty));
+        WriteLocked(pipe, () => BrokerProtocol.Write(pipe, BrokerProtocol.Ok, ReadOnlySpan<byte>.Empty));
     }
 
     private static void ReadLoop(Stream pipe)
@@ -181,14 +181,14 @@ internal static class Program
             byte[] send = frame.Raw;
             try
             {
-                WriteLocked(pipe, () => BrokerProtocol.Write(pipe, BrokerProtocol.MsgFrame, send));
+                WriteLocked(pipe, () => BrokerProtocol.Write(pipe, BrokerProtocol.Frame, send));
             }
             catch (IOException) { break; }     // pipe gone: peer exited
         }
     }
 
     private static void WriteError(Stream pipe, string message)
-        => WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.MsgError, message));
+        => WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.Error, message));
 
     private static void WriteLocked(Stream pipe, Action write)
     {

@@ -13,7 +13,8 @@ namespace Renbelia.Core
 		J1939Fd,
 		Obd2,
 		Ethernet,
-		CatDataLink
+		CatDataLink,
+		Unknown
 	}
 
 	public static class VehicleProtocolExtensions

@@ -42,7 +42,7 @@ public readonly record struct J1587Message
         message = default;
         // At least one byte past the prefix is needed for the MID. A frame exactly MidOffset + 1
         // long yields empty Data.
-        if (frame.Protocol != VehicleProtocol.J1587 || frame.Raw.Length <= layout.MidOffset) return false;
+        if (frame.Protocol != VehicleProtocol.J1708 || frame.Raw.Length <= layout.MidOffset) return false;
 
         ReadOnlySpan<byte> payload = frame.Raw;
         var data = new byte[payload.Length - layout.MidOffset - 1];

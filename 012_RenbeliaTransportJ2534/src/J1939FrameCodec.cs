@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using Renbelia.Core.Messaging;
 
 namespace Renbelia.Transport.J2534;
 

@@ -140,6 +140,7 @@ public static class J2534Error
 
     public const int ERR_NULL_ADDRESS = 0x16;
     public const int ERR_MK_PROTOCOL_FALLBACK = 0x17;
+    public const int ERR_INVALID_BAUDRATE = 0x19;
 
     /// <summary>Human-readable name for a return code, for logs and diagnostics.</summary>
     public static string Name(int code) => code switch
@@ -168,6 +169,7 @@ public static class J2534Error
         ERR_MSG_PROTOCOL_ID => "ERR_MSG_PROTOCOL_ID",
         ERR_NULL_ADDRESS => "ERR_NULL_ADDRESS",
         ERR_MK_PROTOCOL_FALLBACK => "ERR_MK_PROTOCOL_FALLBACK",
+        ERR_INVALID_BAUDRATE => "ERR_INVALID_BAUDRATE",
         _ => $"Unknown 0x{code:X2}",
     };
 

@@ -116,6 +116,34 @@ public sealed class BusTraceReader : IDisposable
 
     public BusTraceHeader Header { get; }
 
+    public BusTraceReader(string path)
+    {
+        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite,
+            bufferSize: 1 << 16, FileOptions.SequentialScan);
+        _reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: false);
+        try
+        {
+            if (!_reader.ReadBytes(BusTraceFormat.Magic.Length).AsSpan().SequenceEqual(BusTraceFormat.Magic))
+            {
+                throw new InvalidDataException($"{path} is not a bus trace.");
+            }
+
+            Header = new BusTraceHeader
+            {
+                FormatVersion = _reader.ReadInt32(),
+                Protocol = (VehicleProtocol)_reader.ReadInt32(),
+                TimeStampWeight = _reader.ReadInt32(),
+                SessionStart = DateTimeOffset.FromUnixTimeMilliseconds(_reader.ReadInt64()),
+                AdapterName = _reader.ReadString(),
+            };
+        }
+        catch
+        {
+            _reader.Dispose();
+            throw;
+        }
+    }
+
     public IEnumerable<BusFrame> ReadFrames()
     {
         while (true)

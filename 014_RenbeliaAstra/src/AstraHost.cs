@@ -143,7 +143,7 @@ public sealed class AstraHost : IDisposable
 
                     switch (type)
                     {
-                        case AstraProtocol.Goodbye:
+                        case AstraProtocol.Close:
                             return;
 
                         case AstraProtocol.Hello:
@@ -161,13 +161,13 @@ public sealed class AstraHost : IDisposable
                                 return;
                             }
                             authed = true;
-                            lock (writeLock) AstraProtocol.WriteText(stream, AstraProtocol.HelloAck,
+                            lock (writeLock) AstraProtocol.WriteText(stream, AstraProtocol.Welcome,
                                 $"{AstraProtocol.Version}\n{_hostName}\n{_adapterSummary}");
                             break;
                         }
 
                         case AstraProtocol.ListAdapters:
-                            lock (writeLock) AstraProtocol.WriteText(stream, AstraProtocol.AdapterInfo,
+                            lock (writeLock) AstraProtocol.WriteText(stream, AstraProtocol.AdapterList,
                                 _adapterSummary);
                             break;
 
@@ -197,7 +197,7 @@ public sealed class AstraHost : IDisposable
                                 var (proto, kbps, channel) = ParseOpen(payload);
                                 link = _linkFactory();
                                 link.Connect(proto, new LinkOptions { BaudKbps = kbps, Channel = channel });
-                                lock (writeLock) AstraProtocol.WriteText(stream, AstraProtocol.Opened, link.AdapterName);
+                                lock (writeLock) AstraProtocol.WriteText(stream, AstraProtocol.Ok, link.AdapterName);
 
                                 pump = new Thread(() => PumpFrames(link, stream, writeLock, pumpStop))
                                     { IsBackground = true, Name = "Astra host pump" };
@@ -234,11 +234,11 @@ public sealed class AstraHost : IDisposable
                                     ulong name = BinaryPrimitives.ReadUInt64LittleEndian(payload.AsSpan(1, 8));
 
                                     // Wait for the claim's back-off to play out.
-                                    claim.ClaimAddress(source, name, waitForBackoff: true);
+                                    claim.ClaimAddress(source, name, blockUntilComplete: true);
                                 }
                                 // The arbitrated outcome comes back through the frame stream.
                                 // Acknowledge so the client knows its claim has finished transmitting.
-                                lock (writeLock) AstraProtocol.Write(stream, AstraProtocol.Opened);
+                                lock (writeLock) AstraProtocol.Write(stream, AstraProtocol.Ok);
                             }
                             catch (Exception ex)
                             {

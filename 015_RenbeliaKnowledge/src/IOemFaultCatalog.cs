@@ -6,6 +6,7 @@ namespace Renbelia.Knowledge;
 /// Resolves (SPN, FMI) pairs to OEM-specific fault meanings. This is how a
 /// Hino module can report something J1939DA defines one way, with an OEM
 /// meaning that differs materially — without either being wrong.
+/// Translates a standard J1939-73 fault (SPN + FMI) to OEM-specific codes for multi-OEM taxonomy enrichment.
 /// </summary>
 public interface IOemFaultCatalog
 {
@@ -19,6 +20,7 @@ public interface IOemFaultCatalog
     /// Indicates whether this catalog believes the given ECU NAME belongs to
     /// its OEM's ECUs. Used to decide whether an OEM meaning applies at all
     /// for a given report.
+    /// True if this catalog applies to a source address with the given NAME (industry/make).
     /// </summary>
     bool AppliesTo(J1939Name ecuName);
 }

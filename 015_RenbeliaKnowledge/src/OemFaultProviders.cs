@@ -20,16 +20,3 @@ public sealed record OemFaultCode
     /// </summary>
     public override string ToString() => $"{Make} {OemCode} (SPN {Spn} FMI {Fmi})";
 }
-
-/// <summary>
-/// Translates a standard J1939-73 fault (SPN + FMI) to OEM-specific codes for multi-OEM taxonomy enrichment.
-/// </summary>
-public interface IOemFaultCatalog
-{
-    /// <summary>The OEM display name.</summary>
-    string Make { get; }
-    /// <summary>True if this catalog applies to a source address with the given NAME (industry/make).</summary>
-    bool AppliesTo(Renbelia.Protocols.J1939.J1939Name ecuName);
-    /// <summary>Zero or more OEM codes shadowing the given standard (SPN, FMI).</summary>
-    IReadOnlyList<OemFaultCode> Translate(uint spn, byte fmi);
-}

@@ -137,14 +137,14 @@ public sealed class ScanSession : IDisposable
                 // Five minutes of synthetic traffic is written up front, and the reader stops with
                 // "End of trace" once it runs out.
                 SyntheticTrace.Write(_demoTracePath, new SyntheticJ1939Bus(), TimeSpan.FromMinutes(5));
-                var link = new ReplayLink(_demoTracePath, realTime: true, speedFactor: 1.0);
+                var link = new ReplayLink(_demoTracePath, realTime: true, speedMultiplier: 1.0);
                 link.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k);
                 return link;
             }
 
             case VehicleSourceKind.Trace:
             {
-                var link = new ReplayLink(_source.TracePath!, realTime: true, speedFactor: 1.0);
+                var link = new ReplayLink(_source.TracePath!, realTime: true, speedMultiplier: 1.0);
                 // A recording is only replayed, so nothing is claimed or requested; it uses the
                 // protocol stored with the source and default options.
                 link.Connect(_source.Protocol, new LinkOptions());
@@ -222,8 +222,9 @@ public sealed class ScanSession : IDisposable
         uint[] pgns =
         {
             65227u, 65231u, 64896u, 65229u, 65230u, // DM2, DM6, DM28, DM4, DM5
-            PgnDefinitions.ComponentIdPgn, PgnDefinitions.SoftwareIdPgn, PgnDefinitions.VehicleIdentificationPgn,
-            PgnDefinitions.CalibrationInformationPgn, // DM19 — calibration identification
+            J1939Pgn.ComponentIdentification, J1939Pgn.SoftwareIdentification, J1939Pgn.VehicleIdentification,
+            J1939Pgn.Dm19, // DM19 — calibration identification
+            J1939Pgn.AddressClaimed, // every ECU answers with its NAME
         };
         foreach (uint pgn in pgns)
         {
@@ -367,26 +368,26 @@ public sealed class ScanSession : IDisposable
         {
             // A short address claim under eight bytes is not decoded here and falls through to the
             // diagnostic decoder below.
-            case PgnDefinitions.AddressClaimedPgn when message.Data.Length >= 8:
+            case J1939Pgn.AddressClaimed when message.Data.Length >= 8:
             {
                 var name = J1939Name.FromBytes(message.Data);
                 snapshot.NameValue = name;
                 snapshot.Identity = $"{name.DescribeFunction()} - mfg {name.ManufacturerCode}";
                 return;
             }
-            case PgnDefinitions.ComponentIdPgn:
+            case J1939Pgn.ComponentIdentification:
                 snapshot.Component = J1939Identification.DecodeComponentId(message.Data).ToString();
                 return;
-            case PgnDefinitions.SoftwareIdPgn:
+            case J1939Pgn.SoftwareIdentification:
             {
                 var parts = J1939Identification.DecodeSoftwareId(message.Data);
                 if (parts.Count > 0) snapshot.Software = string.Join(", ", parts);
                 return;
             }
-            case PgnDefinitions.VehicleIdentificationPgn:
+            case J1939Pgn.VehicleIdentification:
                 if (J1939Identification.DecodeVin(message.Data) is { } vin) _vin = vin;
                 return;
-            case PgnDefinitions.CalibrationInformationPgn:
+            case J1939Pgn.Dm19:
                 if (CalibrationInformationDecoder.TryDecode(message.Data, out IReadOnlyList<CalibrationRecord>? calibrations))
                 {
                     snapshot.Calibrations.Clear();
@@ -394,7 +395,7 @@ public sealed class ScanSession : IDisposable
                 }
                 return;
 
-            case PgnDefinitions.AcknowledgmentPgn:
+            case J1939Pgn.Acknowledgment:
             {
                 // This ECU confirming a clear request. It is how a real fleet tool tells you a DM3/DM11
                 // was accepted — without it there is nothing at all to confirm the action worked.
@@ -408,12 +409,12 @@ public sealed class ScanSession : IDisposable
                 return;
             }
 
-            case PgnDefinitions.DiagnosticReadinessPgn:
+            case J1939Pgn.Dm5:
                 if (DiagnosticReadiness.TryDecode(message, out var readiness)) snapshot.Readiness = readiness.ToString();
                 return;
 
-            case PgnDefinitions.FreezeFrame64951:
-            case PgnDefinitions.FreezeFramePgn:
+            case J1939Pgn.Dm25:
+            case J1939Pgn.Dm4:
                 // Freeze frames are kept per SPN and FMI, so a later fault list can attach the
                 // matching snapshot; a newer frame for the same pair replaces the older one.
                 if (FreezeFrameDecoder.TryDecode(message, out IReadOnlyList<FreezeFrame>? frames))
@@ -431,7 +432,7 @@ public sealed class ScanSession : IDisposable
         var bucket = dm.Category switch
         {
             DiagnosticCategory.Active => snapshot.Faults,
-            DiagnosticCategory.Stored => snapshot.StoredFaults,
+            DiagnosticCategory.PreviouslyActive => snapshot.StoredFaults,
             DiagnosticCategory.Permanent => snapshot.PermanentFaults,
             DiagnosticCategory.Pending => snapshot.PendingFaults,
             _ => null,
@@ -492,7 +493,7 @@ public sealed class ScanSession : IDisposable
 
     /// <summary>Severity for a stored (inactive) code. Logged events are history, not red lights on the instrument.</summary>
     private static FaultSeverity SeverityOfStored(ResolvedFault resolved)
-        => resolved.FailureCategory is FmiGuidance.Category.Failure or FmiGuidance.Category.OutOfRange
+        => resolved.FailureCategory is FmiGuidance.Category.Mechanical or FmiGuidance.Category.SignalRange
             ? FaultSeverity.Warning
             : FaultSeverity.Info;
 

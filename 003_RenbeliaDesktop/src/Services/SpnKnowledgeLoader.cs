@@ -25,7 +25,7 @@ public static class SpnKnowledgeLoader
                 {
                     // Every file is tagged as verified against the spec, whichever of the two
                     // folders it came from.
-                    int loaded = spns.LoadFromJson(file, KnowledgeProvenance.VerifiedAgainstSpec);
+                    int loaded = spns.LoadFromJson(file, KnowledgeProvenance.LicensedAnnex);
                     messages.Add($"Loaded {loaded} SPN definition(s) from {Path.GetFileName(file)}.");
                 }
                 catch (Exception ex)

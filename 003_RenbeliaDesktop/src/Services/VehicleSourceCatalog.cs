@@ -32,7 +32,7 @@ public static class VehicleSourceCatalog
             {
                 Name = broker32 ? $"{adapter.VendorName} (32-bit via broker)" : adapter.VendorName,
                 Detail = device is null ? $"RP1210{adapter.RpVersion}" : $"{device.Description} - RP1210{adapter.RpVersion}, {adapter.TimeStampWeight} us/tick",
-                Kind = broker32 ? VehicleSourceKind.Rp1210Broker : VehicleSourceKind.Rp1210,
+                Kind = broker32 ? VehicleSourceKind.Broker : VehicleSourceKind.Adapter,
                 Adapter = adapter,
                 Device = device,
                 Protocol = adapter.Supports(VehicleProtocol.J1939) ? VehicleProtocol.J1939 : VehicleProtocol.Obd2,

@@ -217,7 +217,7 @@ public sealed class MapListItem
     public MapDefinition Definition { get; }
     public string Name => Definition.Name;
     public string Detail => $"{Definition.Kind}  ·  0x{Definition.Address:X}  ·  " +
-        (Definition.Kind == MapKind.Axis1D ? Definition.ValueType.ToString()
+        (Definition.Kind == MapKind.Curve ? Definition.ValueType.ToString()
                                            : $"{Definition.Rows}×{Definition.Columns} {Definition.ValueType}") +
         (Definition.Unit == null ? "" : "  ·  " + Definition.Unit);
 }

@@ -32,7 +32,7 @@ public partial class EcuViewModel : ViewModelBase
         Identity = snapshot.Identity;
         MessageCount = snapshot.MessageCount;
         // The lamp summary stays empty unless at least one lamp is on.
-        LampSummary = snapshot.Lamps.AnyLampOn ? snapshot.Lamps.ToString() : "";
+        LampSummary = snapshot.Lamps is { AnyLampOn: true } lamps ? lamps.ToString() : "";
 
         Faults.Clear();
         // Severity starts at Info, so an ECU with no faults reports Info. The comparison relies on

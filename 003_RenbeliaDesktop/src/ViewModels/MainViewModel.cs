@@ -66,7 +66,7 @@ public partial class MainViewModel : ViewModelBase
         // because Disconnect clears the gauges and health.
         if (!IsConnected)
         {
-            return new ReportOutcome(false, "Connect to a vehicle before generating a report.");
+            return new ReportOutcome(false, "Connect to a vehicle before generating a report.", "");
         }
 
         var data = new Renbelia.Desktop.Services.Reporting.ReportData
@@ -102,7 +102,7 @@ public partial class MainViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            return new ReportOutcome(false, $"Report failed: {ex.Message}");
+            return new ReportOutcome(false, $"Report failed: {ex.Message}", "");
         }
     }
 
@@ -169,7 +169,7 @@ public partial class MainViewModel : ViewModelBase
         return new ServiceRoutineViewModel(
             routine,
             (r, confirm) => _session is null
-                ? new Renbelia.Services.ServiceResult { Outcome = Renbelia.Services.ServiceOutcome.Rejected, Message = "Not connected." }
+                ? new Renbelia.Services.ServiceResult { Outcome = Renbelia.Services.ServiceOutcome.Aborted, Message = "Not connected." }
                 : _session.RunService(r, (_, _, _) => confirm));
     }
 
@@ -320,7 +320,7 @@ public partial class MainViewModel : ViewModelBase
 
         // Prefer a real, usable adapter over the demo: if a device is plugged in, scanning a real
         // vehicle is the likely intent. Fall back to the demo only when nothing physical is usable.
-        SelectedSource ??= Sources.FirstOrDefault(s => s.Kind == VehicleSourceKind.Passthru && s.IsUsable)
+        SelectedSource ??= Sources.FirstOrDefault(s => s.Kind == VehicleSourceKind.Adapter && s.IsUsable)
                           ?? Sources.FirstOrDefault(s => s.Kind == VehicleSourceKind.Demo)
                           ?? Sources.FirstOrDefault(s => s.IsUsable)
                           ?? Sources.FirstOrDefault();
@@ -338,10 +338,10 @@ public partial class MainViewModel : ViewModelBase
 
         // Only usable passthru and J2534 sources count as adapters. Broker sources are counted
         // apart, so the line can say why none are directly usable.
-        var usable = Sources.Count(s => (s.Kind is VehicleSourceKind.Passthru or VehicleSourceKind.J2534) && s.IsUsable);
+        var usable = Sources.Count(s => (s.Kind is VehicleSourceKind.Adapter or VehicleSourceKind.J2534) && s.IsUsable);
         var brokerOnly = Sources.Count(s => s.Kind == VehicleSourceKind.Broker);
         var adapters = Sources
-            .Where(s => s.Kind is VehicleSourceKind.Passthru or VehicleSourceKind.J2534)
+            .Where(s => s.Kind is VehicleSourceKind.Adapter or VehicleSourceKind.J2534)
             .Where(s => s.IsUsable).Select(s => s.Name).Take(3);
         var reason = usable == 0
             ? brokerOnly > 0
@@ -349,7 +349,7 @@ public partial class MainViewModel : ViewModelBase
                 : "None found — the demo vehicle is still available"
             : string.Join(", ", adapters);
         Readiness.Add(new ReadinessLine(usable == 1 ? "1 adapter" : $"{usable} adapters",
-            reason, Ready: usable > 0));
+            reason, Present: usable > 0));
 
         foreach (var product in Renbelia.Astra.ProductDetection.Survey("Renbelia"))
         {

@@ -11,10 +11,59 @@ namespace Renbelia.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>One line of the agent conversation: the speaker label above a bordered bubble.</summary>
+    private static readonly FuncDataTemplate<AgentMessageViewModel> AgentMessageTemplate = new((_, _) =>
+    {
+        // The panel and the speaker label bind to the same alignment, so the label follows its
+        // bubble to the left or right edge.
+        var panel = new StackPanel { Spacing = 4, Margin = new Thickness(0, 0, 0, 14) };
+        panel.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(AgentMessageViewModel.Align)));
+
+        var speaker = new TextBlock { FontSize = 9, LetterSpacing = 1.5, Margin = new Thickness(3, 0, 3, 0) };
+        speaker.Bind(TextBlock.TextProperty, new Binding(nameof(AgentMessageViewModel.Speaker)));
+        // Colours come from theme resources through observables, so they follow theme changes.
+        speaker.Bind(TextBlock.ForegroundProperty, speaker.GetResourceObservable("TextLo"));
+        speaker.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(AgentMessageViewModel.Align)));
+        panel.Children.Add(speaker);
+
+        var content = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5, LineHeight = 18.5 };
+        content.Bind(TextBlock.TextProperty, new Binding(nameof(AgentMessageViewModel.Content)));
+        content.Bind(TextBlock.ForegroundProperty, content.GetResourceObservable("TextHi"));
+
+        var bubble = new Border
+        {
+            CornerRadius = new CornerRadius(12),
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(12, 10, 12, 10),
+            MaxWidth = 322,
+            Child = content
+        };
+        bubble.Bind(Border.BackgroundProperty, new Binding(nameof(AgentMessageViewModel.Bubble)));
+        // The bubble's border colour is a theme resource; the fill comes from the message itself.
+        bubble.Bind(Border.BorderBrushProperty, bubble.GetResourceObservable("HairLine"));
+        panel.Children.Add(bubble);
+
+        return panel;
+    });
+
     public MainWindow()
     {
+        // The shell surfaces come from the design tokens; they are in place before the XAML that names them.
+        Resources["VoidBrush"] = Brushes.Void;
+        Resources["HairLine"] = Brushes.GlassBorder;
+        Resources["GlassFill"] = Brushes.GlassFill;
+        Resources["GlassFillStrong"] = Brushes.GlassFillStrong;
+        Resources["GlassBorderHi"] = Brushes.GlassBorderHi;
+        Resources["AccentCyanBrush"] = Brushes.AccentCyanBrush;
+        Resources["SurfaceRailBrush"] = Brushes.SurfaceRailBrush;
+        Resources["CritBrush"] = Brushes.Crit;
+        Resources["InkBrush"] = Brushes.Ink;
         InitializeComponent();
+        Transcript.ItemTemplate = AgentMessageTemplate;
     }
+
+    /// <summary>The shell view model the window is bound to.</summary>
+    public MainViewModel? ViewModel => DataContext as MainViewModel;
 
     /// <summary>
     /// Live data screen: header with title, recording status and REC/STOP,
@@ -50,7 +99,7 @@ public partial class MainWindow : Window
         header.Children.Add(actions);
 
         var status = new TextBlock();
-        status.Bind(TextBlock.TextProperty, new Binding("RecordingStatus"));
+        status.Bind(TextBlock.TextProperty, new Binding("LogStatus"));
         status.FontSize = 11;
         status.VerticalAlignment = VerticalAlignment.Center;
         status.Foreground = this.FindResource("TextLo") as IBrush;
@@ -59,9 +108,9 @@ public partial class MainWindow : Window
         // Without a width cap a long status would push the buttons; NoWrap with ellipsis keeps it
         // on one line within 360.
         status.MaxWidth = 360;
-        // The status text is hidden while RecordingStatus fails the NonEmpty converter, so an
+        // The status text is hidden while LogStatus fails the NonEmpty converter, so an
         // empty status takes no room in the action row.
-        status.Bind(Visual.IsVisibleProperty, new Binding("RecordingStatus")
+        status.Bind(Visual.IsVisibleProperty, new Binding("LogStatus")
         {
             Converter = this.FindResource("NonEmpty") as IValueConverter
         });
@@ -69,23 +118,23 @@ public partial class MainWindow : Window
 
         var record = new Button { Content = "● REC" };
         record.Classes.Add("danger");
-        record.Bind(Button.CommandProperty, new Binding("ToggleRecordingCommand"));
-        // REC and STOP share one toggle command and are shown by opposite bindings on IsRecording,
+        record.Bind(Button.CommandProperty, new Binding("ToggleLoggingCommand"));
+        // REC and STOP share one toggle command and are shown by opposite bindings on IsLogging,
         // so exactly one of them is visible at a time.
-        record.Bind(Visual.IsVisibleProperty, new Binding("!IsRecording"));
+        record.Bind(Visual.IsVisibleProperty, new Binding("!IsLogging"));
         actions.Children.Add(record);
 
         var stop = new Button { Content = "■ STOP" };
         stop.Classes.Add("ghost");
-        stop.Bind(Button.CommandProperty, new Binding("ToggleRecordingCommand"));
-        stop.Bind(Visual.IsVisibleProperty, new Binding("IsRecording"));
+        stop.Bind(Button.CommandProperty, new Binding("ToggleLoggingCommand"));
+        stop.Bind(Visual.IsVisibleProperty, new Binding("IsLogging"));
         actions.Children.Add(stop);
 
         var waiting = new Border();
         DockPanel.SetDock(waiting, Dock.Top);
         waiting.Classes.Add("tile");
         waiting.Padding = new Thickness(18, 16, 18, 16);
-        waiting.Bind(Visual.IsVisibleProperty, new Binding("IsWaitingForParameters"));
+        waiting.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
         waiting.Child = new TextBlock
         {
             Text = "Waiting for broadcast parameters…",
@@ -95,7 +144,7 @@ public partial class MainWindow : Window
         root.Children.Add(waiting);
 
         var parameters = new ItemsControl();
-        parameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("LiveParameters"));
+        parameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parameters"));
         parameters.ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
         // Each item gets a fresh tile from BuildLiveParameterTile; the tile's bindings resolve
         // against the LiveParameterViewModel set as its data context.
@@ -107,5 +156,43 @@ public partial class MainWindow : Window
         root.Children.Add(scroll);
 
         return root;
+    }
+
+    /// <summary>One live parameter: name, value, session min/max and the recent readings as a sparkline.</summary>
+    private Control BuildLiveParameterTile()
+    {
+        var tile = new Border { Width = 168, Margin = new Thickness(0, 0, 10, 10), Padding = new Thickness(14, 12, 14, 12) };
+        tile.Classes.Add("tile");
+
+        var stack = new StackPanel { Spacing = 4 };
+        tile.Child = stack;
+
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Classes.Add("eyebrow");
+        name.Bind(TextBlock.TextProperty, new Binding(nameof(LiveParameterViewModel.Name)));
+        stack.Children.Add(name);
+
+        var value = new TextBlock { FontSize = 20, FontWeight = FontWeight.Bold, Foreground = this.FindResource("TextHi") as IBrush };
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(LiveParameterViewModel.Value)));
+        stack.Children.Add(value);
+
+        var minMax = new TextBlock { FontSize = 10, Foreground = this.FindResource("TextLo") as IBrush };
+        minMax.Bind(TextBlock.TextProperty, new Binding(nameof(LiveParameterViewModel.MinMax)));
+        stack.Children.Add(minMax);
+
+        // The points are already laid out in a 132 x 30 box by the view model.
+        var spark = new Avalonia.Controls.Shapes.Polyline
+        {
+            Width = 132,
+            Height = 30,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            StrokeThickness = 1.5,
+            Stroke = this.FindResource("AccentCyanBrush") as IBrush,
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        spark.Bind(Avalonia.Controls.Shapes.Polyline.PointsProperty, new Binding(nameof(LiveParameterViewModel.Spark)));
+        stack.Children.Add(spark);
+
+        return tile;
     }
 }

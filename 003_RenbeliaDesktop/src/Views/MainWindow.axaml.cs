@@ -66,6 +66,21 @@ public sealed class NonEmptyToBool : IValueConverter
 		CultureInfo c) => throw new NotSupportedException();
 }
 
+/// <summary>Looks up the application resource a key names: a NavigationItem's Icon to its geometry.</summary>
+public sealed class ResourceKeyConverter : IValueConverter
+{
+	public object? Convert(
+		object? value,
+		Type targetType,
+		object? parameter,
+		CultureInfo culture) => value is string key && Application.Current!.TryGetResource(key, null, out var resource) ? resource : null;
+	public object? ConvertBack(
+		object? value,
+		Type targetType,
+		object? parameter,
+		CultureInfo culture) => throw new NotSupportedException();
+}
+
 /// <summary>Maps an interlock fraction (0 = clear, 1 = asserted) to a gauge brush.</summary>
 public sealed class InterlockToBrushConverter : IValueConverter
 {

@@ -15,44 +15,9 @@ using QuestPDF.Infrastructure;
 
 namespace Renbelia.Desktop.Views;
 
-/// <summary>The application window. All content is hosted by <see cref="ShellViewModel"/>.</summary>
+/// <summary>The application window. All content is hosted by <see cref="MainViewModel"/>.</summary>
 public partial class MainWindow : Window
 {
-    /// <summary>One line of the agent conversation: the speaker label above a bordered bubble.</summary>
-    private static readonly FuncDataTemplate<AgentMessageViewModel> AgentMessageTemplate = new((_, _) =>
-    {
-        // The panel and the speaker label bind to the same alignment, so the label follows its
-        // bubble to the left or right edge.
-        var panel = new StackPanel { Spacing = 4, Margin = new Thickness(0, 0, 0, 14) };
-        panel.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(AgentMessageViewModel.Align)));
-
-        var speaker = new TextBlock { FontSize = 9, LetterSpacing = 1.5, Margin = new Thickness(3, 0, 3, 0) };
-        speaker.Bind(TextBlock.TextProperty, new Binding(nameof(AgentMessageViewModel.Speaker)));
-        // Colours come from theme resources through observables, so they follow theme changes.
-        speaker.Bind(TextBlock.ForegroundProperty, speaker.GetResourceObservable("TextLo"));
-        speaker.Bind(Layoutable.HorizontalAlignmentProperty, new Binding(nameof(AgentMessageViewModel.Align)));
-        panel.Children.Add(speaker);
-
-        var content = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5, LineHeight = 18.5 };
-        content.Bind(TextBlock.TextProperty, new Binding(nameof(AgentMessageViewModel.Content)));
-        content.Bind(TextBlock.ForegroundProperty, content.GetResourceObservable("TextHi"));
-
-        var bubble = new Border
-        {
-            CornerRadius = new CornerRadius(12),
-            BorderThickness = new Thickness(1),
-            Padding = new Thickness(12, 10, 12, 10),
-            MaxWidth = 322,
-            Child = content
-        };
-        bubble.Bind(Border.BackgroundProperty, new Binding(nameof(AgentMessageViewModel.Bubble)));
-        // The bubble's border colour is a theme resource; the fill comes from the message itself.
-        bubble.Bind(Border.BorderBrushProperty, bubble.GetResourceObservable("HairLine"));
-        panel.Children.Add(bubble);
-
-        return panel;
-    });
-
     public MainWindow()
     {
         InitializeComponent();
@@ -76,7 +41,7 @@ public partial class MainWindow : Window
         {
             // Release runs before shutdown so the seat is returned while the shell's services are
             // still running.
-            var shell = ViewModel as ShellViewModel;
+            var shell = ViewModel as MainViewModel;
 
             // One running "Finish seat" per process: a still-running work seat
             // deauthenticates (soft) when the app goes. A normal close therefore
@@ -106,7 +71,7 @@ public partial class MainWindow : Window
 
         // Escape is marked handled only when the shell uses it; otherwise it falls through to the
         // other shortcuts and the base handler.
-        if (e.Key is Key.Escape && ViewModel is ShellViewModel s && s.HandleEscape())
+        if (e.Key is Key.Escape && ViewModel is MainViewModel s && s.HandleEscape())
         {
             e.Handled = true;
             base.OnKeyDown(e);
@@ -115,7 +80,7 @@ public partial class MainWindow : Window
 
         // J toggles the jump view with or without modifiers, and it does not reach the base
         // handler.
-        if (e.Key == Key.J && ViewModel is ShellViewModel js)
+        if (e.Key == Key.J && ViewModel is MainViewModel js)
         {
             js.ToggleJumpCommand.Execute(null);
             e.Handled = true;
@@ -125,7 +90,7 @@ public partial class MainWindow : Window
         // Ctrl+W closes the current tab, or the window if none is open.
         if (e.Key == Key.W
             && e.KeyModifiers.HasFlag(KeyModifiers.Control)
-            && ViewModel is ShellViewModel sw)
+            && ViewModel is MainViewModel sw)
         {
             // With no closable tab, Ctrl+W closes the window, which runs the seat release in
             // OnClosed.
@@ -142,7 +107,7 @@ public partial class MainWindow : Window
 
         if (e.Key == Key.H
             && e.KeyModifiers.HasFlag(KeyModifiers.Control)
-            && ViewModel is ShellViewModel ss)
+            && ViewModel is MainViewModel ss)
         {
             ss.NavigateCommand.Execute(NavigationTarget.History);
             e.Handled = true;
@@ -153,7 +118,7 @@ public partial class MainWindow : Window
         // are reserved by the platform, so Achilles uses Alt instead.
         if ((e.Key == Key.Left || e.Key == Key.Right)
             && e.KeyModifiers.HasFlag(KeyModifiers.Alt)
-            && ViewModel is ShellViewModel st)
+            && ViewModel is MainViewModel st)
         {
             if (e.Key == Key.Left) st.ActivatePreviousTabCommand.Execute(null);
             else st.ActivateNextTabCommand.Execute(null);
@@ -163,7 +128,7 @@ public partial class MainWindow : Window
 
         // Ctrl+number focuses a tab; Ctrl+Shift+number opens a new one. Two
         // shortcuts for a tab otherwise means "the same shortcut does something else".
-        if (e.KeyModifiers.HasFlag(KeyModifiers.Control) && ViewModel is ShellViewModel sn
+        if (e.KeyModifiers.HasFlag(KeyModifiers.Control) && ViewModel is MainViewModel sn
             && TryPageTarget(e.Key, out var targetKey))
         {
             // Shift was read before any branch, so Ctrl+Shift+number reaches this point with the
@@ -176,7 +141,7 @@ public partial class MainWindow : Window
 
         // Enter is handled only if the current page's commands report that they used it; otherwise
         // the base handler gets the key.
-        if (e.Key == Key.Enter && ViewModel is ShellViewModel ctx && ctx.Current is ICommandContextPage page)
+        if (e.Key == Key.Enter && ViewModel is MainViewModel ctx && ctx.Current is ICommandContextPage page)
         {
             if (page.Commands.Invoke(ctx.User, ctx.Vehicle))
             {
@@ -251,7 +216,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (ViewModel is not ShellViewModel shell)
+            if (ViewModel is not MainViewModel shell)
             {
                 return;
             }
