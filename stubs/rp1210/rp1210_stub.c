@@ -72,7 +72,6 @@ typedef struct {
 static client_t clients[MAX_CLIENTS];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t arrived = PTHREAD_COND_INITIALIZER;
-static struct timespec epoch;
 
 static const char *error_text(int code)
 {
@@ -88,12 +87,12 @@ static const char *error_text(int code)
     }
 }
 
-/* Ticks of 100 us since the device was first opened. */
+/* The device's free-running clock in ticks of 100 us (the monotonic clock, wrapping at 32 bits). */
 static uint32_t now_ticks(void)
 {
     struct timespec t;
     clock_gettime(CLOCK_MONOTONIC, &t);
-    int64_t us = (int64_t)(t.tv_sec - epoch.tv_sec) * 1000000 + (t.tv_nsec - epoch.tv_nsec) / 1000;
+    int64_t us = (int64_t)t.tv_sec * 1000000 + t.tv_nsec / 1000;
     return (uint32_t)(us / 100);
 }
 
@@ -153,7 +152,6 @@ RP1210_API short RP1210_ClientConnect(void *hwnd, short device, const char *prot
     short id = ERR_CLIENT_AREA_FULL;
     for (short i = 0; i < MAX_CLIENTS; i++) {
         if (clients[i].in_use) continue;
-        if (epoch.tv_sec == 0 && epoch.tv_nsec == 0) clock_gettime(CLOCK_MONOTONIC, &epoch);
         memset(&clients[i], 0, sizeof clients[i]);
         clients[i].in_use = 1;
         id = i;

@@ -424,7 +424,7 @@ public sealed class ScanSession : IDisposable
 
         if (!DiagnosticMessageDecoder.TryDecode(message, out dm) || dm is null) return;
 
-        _conditions.ObserveLamps(dm.SourceAddress, dm.Lamps, dm.TimestampMicros);
+        if (dm.Category == DiagnosticCategory.Active) _conditions.ObserveLamps(dm.SourceAddress, dm.Lamps, dm.TimestampMicros);
 
         // Fault lookup uses the claimed NAME, so an ECU that has not sent an address claim yet
         // resolves with a null identity.

@@ -73,6 +73,7 @@ public partial class MainViewModel : ViewModelBase
         {
             GeneratedAt = DateTimeOffset.Now,
             SourceName = SelectedSource?.Name ?? "Unknown",
+            Vin = InfoPage.Vin == "Not reported" ? null : InfoPage.Vin,
             Controllers = ScanPage.Ecus.Select(e => new Renbelia.Desktop.Services.Reporting.ReportEcu(
                 $"SA {e.SourceAddress}", e.Name, e.Identity, e.FaultCount, e.LampSummary)).ToList(),
             ActiveFaults = FaultsPage.Active.Select(ToReportFault).ToList(),
@@ -297,6 +298,103 @@ public partial class MainViewModel : ViewModelBase
             NavigationTarget.Account => AccountPage,
             _ => ScanPage,
         };
+        // The rail moves the active tab, so the tab strip names the page that fills the workspace.
+        if (ActiveWorkspace is not null && value is not null)
+        {
+            ActiveWorkspace.Page = value;
+        }
+    }
+
+    // --- Window keys, workspace tabs and placement (MainWindow.xaml.cs) ----
+
+    /// <summary>The open workspace tabs; the active one's page fills the workspace.</summary>
+    public ObservableCollection<WorkspaceTab> Workspaces { get; } = [];
+
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(CloseCurrentTabCommand))]
+    public partial WorkspaceTab? ActiveWorkspace { get; set; }
+
+    [ObservableProperty] public partial bool IsJumpOpen { get; set; }
+
+    /// <summary>The signed-in account, handed with the vehicle to a page's Enter command.</summary>
+    public AccountSession? User => SharedAccount.Current(DateTimeOffset.UtcNow);
+
+    /// <summary>Where the window placement is kept between runs.</summary>
+    public string WindowStatePath { get; set; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Renbelia", "window.json");
+
+    partial void OnActiveWorkspaceChanged(WorkspaceTab? value)
+    {
+        if (value is not null)
+        {
+            SelectedNavigation = value.Page;
+        }
+    }
+
+    [RelayCommand]
+    private void Navigate(NavigationTarget target) => SelectedNavigation = Navigation.First(n => n.Target == target);
+
+    [RelayCommand]
+    private void NewTab(NavigationTarget target)
+    {
+        // The page on screen becomes the first tab, so closing the new one goes back to it.
+        if (Workspaces.Count == 0 && SelectedNavigation is not null)
+        {
+            Workspaces.Add(new WorkspaceTab(SelectedNavigation));
+        }
+        var tab = new WorkspaceTab(Navigation.First(n => n.Target == target));
+        Workspaces.Add(tab);
+        ActiveWorkspace = tab;
+    }
+
+    [RelayCommand(CanExecute = nameof(HasActiveTab))]
+    private void CloseCurrentTab()
+    {
+        var index = Workspaces.IndexOf(ActiveWorkspace!);
+        Workspaces.RemoveAt(index);
+        ActiveWorkspace = Workspaces.Count == 0 ? null : Workspaces[Math.Min(index, Workspaces.Count - 1)];
+    }
+
+    private bool HasActiveTab() => ActiveWorkspace is not null;
+
+    [RelayCommand]
+    private void ActivateNextTab() => StepTab(1);
+
+    [RelayCommand]
+    private void ActivatePreviousTab() => StepTab(-1);
+
+    private void StepTab(int step)
+    {
+        if (Workspaces.Count == 0)
+        {
+            return;
+        }
+        // Stepping wraps round: past the last tab comes the first.
+        var index = Workspaces.IndexOf(ActiveWorkspace!) + step;
+        ActiveWorkspace = Workspaces[(index + Workspaces.Count) % Workspaces.Count];
+    }
+
+    [RelayCommand]
+    private void ToggleJump() => IsJumpOpen = !IsJumpOpen;
+
+    /// <summary>Escape closes the agent sidebar; false when it was not open.</summary>
+    public bool HandleEscape()
+    {
+        if (!Agent.IsOpen)
+        {
+            return false;
+        }
+        Agent.IsOpen = false;
+        return true;
+    }
+
+    /// <summary>The placement saved when the window last closed, or null if none was saved.</summary>
+    public WindowPlacement? RestoreWindowState() =>
+        File.Exists(WindowStatePath) ? System.Text.Json.JsonSerializer.Deserialize<WindowPlacement>(File.ReadAllText(WindowStatePath)) : null;
+
+    public void SaveWindowState(WindowPlacement placement)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(WindowStatePath)!);
+        File.WriteAllText(WindowStatePath, System.Text.Json.JsonSerializer.Serialize(placement));
     }
 
     [RelayCommand]
@@ -461,6 +559,9 @@ public partial class MainViewModel : ViewModelBase
         StatusText = "Disconnected";
         ConnectionDetail = "";
         EngineSpeed = VehicleSpeed = Coolant = ParkBrake = "--";
+        ScanPage.Clear();
+        InfoPage.Clear();
+        FaultsPage.Clear();
         ResetHealthAndBadges();
     }
 
@@ -512,12 +613,12 @@ public partial class MainViewModel : ViewModelBase
 
             _sync.Enqueue(new SyncJob(
                 job,
-                Type: InfoPage.Vin is { Length: > 0 } vin ? $"Scan · {vin}" : "Scan",
+                Type: InfoPage.Vin is { Length: > 0 } vin and not "Not reported" ? $"Scan · {vin}" : "Scan",
                 ToolVersion: SelectedSource?.Name,
                 StartedAt: _jobStartedAt,
                 CompletedAt: DateTimeOffset.Now,
                 Outcome: null,
-                Vehicle: InfoPage.Vin is { Length: > 0 } ? new SyncVehicle(InfoPage.Vin, null, null, null) : null,
+                Vehicle: InfoPage.Vin is { Length: > 0 } and not "Not reported" ? new SyncVehicle(InfoPage.Vin, null, null, null) : null,
                 Scans: new[] { scan }));
             SyncStatus = $"{_sync.PendingCount} job(s) waiting to upload";
             _ = DrainSyncAsync();
@@ -568,7 +669,9 @@ public partial class MainViewModel : ViewModelBase
                 (artifactsUploaded, artifactsPending, _) = await _artifacts.DrainAsync();
             }
 
-            var waiting = deferred + artifactsPending;
+            // The jobs still queued, not only the deferred ones: a pass without a licence token tries
+            // none and reports none deferred, yet they wait all the same.
+            var waiting = _sync.PendingCount + artifactsPending;
             SyncStatus = waiting > 0
                 ? $"{waiting} item(s) waiting for a connection"
                 : (uploaded + artifactsUploaded) > 0 ? "All work uploaded" : "";
@@ -600,6 +703,11 @@ public partial class MainViewModel : ViewModelBase
     public void Shutdown()
     {
         _syncTimer.Stop();
+        // A running recording is written out rather than lost with the process.
+        if (_dataLog.IsLogging)
+        {
+            _dataLog.Stop();
+        }
         if (IsConnected || _session is not null)
         {
             Disconnect();
@@ -621,6 +729,13 @@ public partial class MainViewModel : ViewModelBase
     {
         Dispatcher.UIThread.Post(() =>
         {
+            // Checked on the UI thread, like OnLinkFaulted: a sweep posted just before Disconnect
+            // would otherwise refill the pages Disconnect has cleared.
+            if (!IsConnected)
+            {
+                return;
+            }
+
             ScanPage.Apply(snapshots);
             InfoPage.Apply(snapshots);
             FaultsPage.Apply(snapshots);
@@ -720,7 +835,13 @@ public partial class MainViewModel : ViewModelBase
 
     private void OnVinUpdated(string vin)
     {
-        Dispatcher.UIThread.Post(() => InfoPage.SetVin(vin));
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (IsConnected)
+            {
+                InfoPage.SetVin(vin);
+            }
+        });
     }
 
     private void OnAftertreatmentUpdated(string status)

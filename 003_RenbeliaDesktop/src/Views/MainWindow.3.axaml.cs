@@ -60,6 +60,36 @@ public partial class MainWindow : Window
         Resources["InkBrush"] = Brushes.Ink;
         InitializeComponent();
         Transcript.ItemTemplate = AgentMessageTemplate;
+        // The Live Data page is built in code; the workspace finds this template up its tree.
+        DataTemplates.Add(new FuncDataTemplate<LiveDataPageViewModel>((_, _) => BuildLiveDataView()));
+
+        // Calibration file pickers: the page asks for its paths through the window's StorageProvider.
+        // The shell view model is set after construction, so the pickers are handed over when it arrives.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is not MainViewModel shell) return;
+            async Task<string?> PickOpen(string title, string type, string pattern)
+            {
+                var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+                {
+                    Title = title,
+                    FileTypeFilter = [new(type) { Patterns = [pattern] }, Avalonia.Platform.Storage.FilePickerFileTypes.All]
+                });
+                return files.Count > 0 ? Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(files[0]) : null;
+            }
+            shell.CalibrationPage.BinaryPicker = () => PickOpen("Load ECU binary", "ECU binary", "*.bin");
+            shell.CalibrationPage.A2lPicker = () => PickOpen("Load A2L definition", "A2L definition", "*.a2l");
+            shell.CalibrationPage.SavePicker = async suggested =>
+            {
+                var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+                {
+                    Title = "Save calibration as", SuggestedFileName = suggested, DefaultExtension = "bin"
+                });
+                return file == null ? null : Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file);
+            };
+        };
+        // The saved placement, if any, is applied over this once the window opens (OnOpened).
+        TryCenterOnScreen();
     }
 
     /// <summary>The shell view model the window is bound to.</summary>
@@ -108,6 +138,8 @@ public partial class MainWindow : Window
         // Without a width cap a long status would push the buttons; NoWrap with ellipsis keeps it
         // on one line within 360.
         status.MaxWidth = 360;
+        // A saved log's full path is longer than that; the tooltip shows all of it.
+        status.Bind(ToolTip.TipProperty, new Binding("LogStatus"));
         // The status text is hidden while LogStatus fails the NonEmpty converter, so an
         // empty status takes no room in the action row.
         status.Bind(Visual.IsVisibleProperty, new Binding("LogStatus")
@@ -167,9 +199,11 @@ public partial class MainWindow : Window
         var stack = new StackPanel { Spacing = 4 };
         tile.Child = stack;
 
-        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        // Most names are long ("Aftertreatment 1 ..."), so two lines show, and the tooltip holds the whole name.
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.Wrap, MaxLines = 2 };
         name.Classes.Add("eyebrow");
         name.Bind(TextBlock.TextProperty, new Binding(nameof(LiveParameterViewModel.Name)));
+        name.Bind(ToolTip.TipProperty, new Binding(nameof(LiveParameterViewModel.Name)));
         stack.Children.Add(name);
 
         var value = new TextBlock { FontSize = 20, FontWeight = FontWeight.Bold, Foreground = this.FindResource("TextHi") as IBrush };
@@ -180,8 +214,10 @@ public partial class MainWindow : Window
         minMax.Bind(TextBlock.TextProperty, new Binding(nameof(LiveParameterViewModel.MinMax)));
         stack.Children.Add(minMax);
 
-        // The points are already laid out in a 132 x 30 box by the view model.
-        var spark = new Avalonia.Controls.Shapes.Polyline
+        // The points are already laid out in a 132 x 30 box by the view model. The view model refills the
+        // one Spark list on every reading; a PolylineGeometry follows the list's changes (a Polyline shape
+        // does not), so the line is drawn as a Path over that geometry.
+        var spark = new Avalonia.Controls.Shapes.Path
         {
             Width = 132,
             Height = 30,
@@ -190,7 +226,10 @@ public partial class MainWindow : Window
             Stroke = this.FindResource("AccentCyanBrush") as IBrush,
             Margin = new Thickness(0, 4, 0, 0)
         };
-        spark.Bind(Avalonia.Controls.Shapes.Polyline.PointsProperty, new Binding(nameof(LiveParameterViewModel.Spark)));
+        spark.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding(nameof(LiveParameterViewModel.Spark))
+        {
+            Converter = new FuncValueConverter<IList<Point>?, Geometry?>(points => points is null ? null : new PolylineGeometry { Points = points })
+        });
         stack.Children.Add(spark);
 
         return tile;

@@ -18,43 +18,36 @@ namespace Renbelia.Desktop.Views;
 /// <summary>The application window. All content is hosted by <see cref="MainViewModel"/>.</summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        TryCenterOnScreen();
-        // Runs after centring so a saved position overrides the centred one; with no saved state
-        // the centred position stays.
-        TryRestorePlacement();
-    }
-
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
         // Claim the taskbar/alt-tab presence explicitly.
         WindowState = WindowState.Normal;
         Activate();
+        // Runs after centring so a saved position overrides the centred one; with no saved state
+        // the centred position stays. It waits for the opening: the shell view model is set after
+        // the constructor, and the start-up centring comes with the showing.
+        TryRestorePlacement();
+    }
+
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        // Saved while the window is still on screen: once closed it has no position to read.
+        ViewModel?.SaveWindowState(new WindowPlacement(ClientSize.Width, ClientSize.Height, Position.X, Position.Y, WindowState.ToString()));
+        base.OnClosing(e);
     }
 
     protected override void OnClosed(EventArgs e)
     {
         try
         {
-            // Release runs before shutdown so the seat is returned while the shell's services are
-            // still running.
             var shell = ViewModel as MainViewModel;
 
-            // One running "Finish seat" per process: a still-running work seat
-            // deauthenticates (soft) when the app goes. A normal close therefore
-            // returns the seat the instant Renbelia shuts. If a satellite gets no
-            // reply, the shell's background hunt releases it moments later.
-            shell?.ReleaseSeatForShutdown();
-
             // Stop every background process, including a running flash.
-            shell?.CloseForShutdown();
+            shell?.Shutdown();
         }
         catch { /* Closing never blocks on simulator shutdown. */ }
-        // The base call stays outside the try, so it runs even if releasing the seat or shutting
-        // down throws.
+        // The base call stays outside the try, so it runs even if shutting down throws.
         base.OnClosed(e);
     }
 
@@ -79,8 +72,8 @@ public partial class MainWindow : Window
         }
 
         // J toggles the jump view with or without modifiers, and it does not reach the base
-        // handler.
-        if (e.Key == Key.J && ViewModel is MainViewModel js)
+        // handler. In a text box it stays a letter: marked handled here it would never be typed.
+        if (e.Key == Key.J && e.Source is not TextBox && ViewModel is MainViewModel js)
         {
             js.ToggleJumpCommand.Execute(null);
             e.Handled = true;
@@ -92,8 +85,7 @@ public partial class MainWindow : Window
             && e.KeyModifiers.HasFlag(KeyModifiers.Control)
             && ViewModel is MainViewModel sw)
         {
-            // With no closable tab, Ctrl+W closes the window, which runs the seat release in
-            // OnClosed.
+            // With no closable tab, Ctrl+W closes the window, which runs the shutdown in OnClosed.
             if (sw.CloseCurrentTabCommand.CanExecute(null))
             {
                 sw.CloseCurrentTabCommand.Execute(null);
@@ -109,7 +101,7 @@ public partial class MainWindow : Window
             && e.KeyModifiers.HasFlag(KeyModifiers.Control)
             && ViewModel is MainViewModel ss)
         {
-            ss.NavigateCommand.Execute(NavigationTarget.History);
+            ss.NavigateCommand.Execute(NavigationTarget.Reports);
             e.Handled = true;
             return;
         }
@@ -141,9 +133,9 @@ public partial class MainWindow : Window
 
         // Enter is handled only if the current page's commands report that they used it; otherwise
         // the base handler gets the key.
-        if (e.Key == Key.Enter && ViewModel is MainViewModel ctx && ctx.Current is ICommandContextPage page)
+        if (e.Key == Key.Enter && ViewModel is MainViewModel ctx && ctx.CurrentPage is ICommandContextPage page)
         {
-            if (page.Commands.Invoke(ctx.User, ctx.Vehicle))
+            if (page.Commands.Invoke(ctx.User, ctx.SelectedSource))
             {
                 e.Handled = true;
                 return;
@@ -156,14 +148,14 @@ public partial class MainWindow : Window
     /// <summary>The numbered tabs, mirrored on screen and on the keyboard.</summary>
     private static NavigationTarget? TargetForSlot(int slot) => slot switch
     {
-        1 => NavigationTarget.Home,
-        2 => NavigationTarget.Scan,
-        3 => NavigationTarget.Tests,
-        4 => NavigationTarget.Sessions,
-        5 => NavigationTarget.History,
-        6 => NavigationTarget.Knowledge,
+        1 => NavigationTarget.VehicleScan,
+        2 => NavigationTarget.VehicleInfo,
+        3 => NavigationTarget.FaultCodes,
+        4 => NavigationTarget.LiveData,
+        5 => NavigationTarget.Aftertreatment,
+        6 => NavigationTarget.Service,
         7 => NavigationTarget.Calibration,
-        8 => NavigationTarget.Account,
+        8 => NavigationTarget.Reports,
         _ => null
     };
 
@@ -171,14 +163,14 @@ public partial class MainWindow : Window
     {
         target = key switch
         {
-            Key.D1 => NavigationTarget.Home,
-            Key.D2 => NavigationTarget.Scan,
-            Key.D3 => NavigationTarget.Tests,
-            Key.D4 => NavigationTarget.Sessions,
-            Key.D5 => NavigationTarget.History,
-            Key.D6 => NavigationTarget.Knowledge,
+            Key.D1 => NavigationTarget.VehicleScan,
+            Key.D2 => NavigationTarget.VehicleInfo,
+            Key.D3 => NavigationTarget.FaultCodes,
+            Key.D4 => NavigationTarget.LiveData,
+            Key.D5 => NavigationTarget.Aftertreatment,
+            Key.D6 => NavigationTarget.Service,
             Key.D7 => NavigationTarget.Calibration,
-            Key.D8 => NavigationTarget.Account,
+            Key.D8 => NavigationTarget.Reports,
             _ => default
         };
         // Only D1 through D8 count as page keys; for any other key the target is the default value
