@@ -1,12 +1,13 @@
 using System.Threading.Tasks;
 using Renbelia.Cloud;
+using Renbelia.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 namespace Renbelia.Desktop.ViewModels;
 
 /// <summary>The Account tab — the licence card and the link to the Renbelia account.</summary>
-public sealed partial class AccountPageViewModel : PageViewModel
+public sealed partial class AccountPageViewModel : PageViewModel, ICommandContextPage
 {
     private readonly LicenseClient _client = new("renbelia");
 
@@ -17,6 +18,14 @@ public sealed partial class AccountPageViewModel : PageViewModel
     public AccountPageViewModel() => Refresh();
 
     public override NavigationTarget Target => NavigationTarget.Account;
+
+    /// <summary>Enter activates the key typed into the box; with the box empty the key is not used.</summary>
+    public Func<AccountSession?, VehicleSource?, bool> Commands => (_, _) =>
+    {
+        if (string.IsNullOrWhiteSpace(LicenseKeyInput)) return false;
+        ActivateCommand.Execute(null);
+        return true;
+    };
 
     /// <summary>A short fingerprint of this machine, shown so it can be matched to a seat.</summary>
     public string Fingerprint =>

@@ -42,8 +42,10 @@ public sealed class AccountPageTests : IDisposable
         var page = new AccountPageViewModel();
         Assert.Equal("Not activated", page.StatusLine);
 
+        Assert.False(page.Commands(null, null));                   // Enter with an empty box is not used
         page.LicenseKeyInput = "RNB-1234-5678";
-        await page.ActivateCommand.ExecuteAsync(null);
+        Assert.True(page.Commands(null, null));                    // Enter activates the key
+        while (page.ActivateCommand.IsRunning) await Task.Delay(10);
 
         Assert.Equal("This stand-in does not issue licences.", page.Message);
         Assert.Equal("Not activated", page.StatusLine);
