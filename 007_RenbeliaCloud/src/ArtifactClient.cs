@@ -190,7 +190,7 @@ public sealed class ArtifactClient
             complete.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var completed = await Http.SendAsync(complete, ct);
 
-            // A failed transfer is tried again on a later pass under the same reservation.
+            // A failed transfer stays queued; a later pass reserves and sends it again.
             if (!sent) return SyncOutcome.Deferred;
             return completed.IsSuccessStatusCode ? SyncOutcome.Uploaded : await Refused(completed, ct);
         }

@@ -13,9 +13,6 @@ namespace Renbelia.Broker;
 /// </summary>
 internal static class Program
 {
-    /// <summary>Reply type that carries the adapter list.</summary>
-    private const byte MsgListReply = BrokerProtocol.AdapterList;
-
     /// <summary>Serializes every write to the pipe; the request thread and the
     /// receive thread would otherwise be able to interleave frames.</summary>
     private static readonly object _writeLock = new();
@@ -108,7 +105,7 @@ internal static class Program
             // An adapter with no devices is listed with device id 1 and an empty description.
             sb.AppendLine($"{a.ApiName}\t{a.VendorName}\t{d?.DeviceId ?? 1}\t{d?.Description ?? ""}\tRP1210{a.RpVersion}");
         }
-        WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, MsgListReply, sb.ToString()));
+        WriteLocked(pipe, () => BrokerProtocol.WriteText(pipe, BrokerProtocol.AdapterList, sb.ToString()));
     }
 
     private static void HandleConnect(Stream pipe, byte[] payload)

@@ -62,6 +62,8 @@ public partial class MainWindow : Window
         Transcript.ItemTemplate = AgentMessageTemplate;
         // The Live Data page is built in code; the workspace finds this template up its tree.
         DataTemplates.Add(new FuncDataTemplate<LiveDataPageViewModel>((_, _) => BuildLiveDataView()));
+        // The Aftertreatment page lists the same parameters, in the same tile.
+        DataTemplates.Add(new FuncDataTemplate<LiveParameterViewModel>((_, _) => BuildLiveParameterTile()));
 
         // Calibration file pickers: the page asks for its paths through the window's StorageProvider.
         // The shell view model is set after construction, so the pickers are handed over when it arrives.

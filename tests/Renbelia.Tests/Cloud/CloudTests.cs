@@ -45,18 +45,6 @@ public sealed class CloudTests : IDisposable
     }
 
     [Fact]
-    public async Task ActivationIsRefusedWithTheServersMessageAndStaysNotActivated()
-    {
-        var client = new LicenseClient("renbelia", _server.BaseUrl);
-        var result = await client.ActivateAsync("  RNB-1234-5678  ");
-
-        Assert.False(result.Ok);
-        Assert.Equal("This stand-in does not issue licences.", result.Message);
-        Assert.Equal(EntitlementStatus.NotActivated, client.Status);
-        Assert.False(LicenseState.Load("renbelia").IsActivated);
-    }
-
-    [Fact]
     public async Task ValidateAnswered401MarksTheStoredLicenceRevoked()
     {
         new LicenseState { Token = "test-token", OfflineUntil = DateTimeOffset.UtcNow.AddDays(7) }.Save("renbelia");

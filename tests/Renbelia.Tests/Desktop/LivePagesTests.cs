@@ -6,7 +6,7 @@ using Renbelia.Simulator;
 
 namespace Renbelia.Tests.Desktop;
 
-/// <summary>Live Data, Aftertreatment, saved traces and knowledge notes, through ScanSession and the pages as
+/// <summary>Live Data, Aftertreatment and saved traces, through ScanSession and the pages as
 /// MainViewModel joins them. Session events reach the pages through the dispatcher, pumped here.</summary>
 public sealed class LivePagesTests
 {
@@ -125,21 +125,6 @@ public sealed class LivePagesTests
         {
             shell?.Shutdown();
             File.Delete(path);
-        }
-    }
-
-    [Fact]
-    public void Knowledge_notes_from_start_reach_the_reports_page()
-    {
-        var shell = new MainViewModel();
-        try
-        {
-            // The compiled seed always loads; the note is handed to the Reports page with the OEM module notes.
-            Assert.Matches(@"^\d+ well-known SPNs \(compiled seed\)\.", shell.ReportsPage.OemNotes);
-        }
-        finally
-        {
-            shell.Shutdown();
         }
     }
 }

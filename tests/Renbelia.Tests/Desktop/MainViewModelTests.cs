@@ -19,6 +19,8 @@ public sealed class MainViewModelTests
             Assert.Same(demo, shell.SelectedSource);
             Assert.Equal(9, shell.Navigation.Count);
             Assert.Same(shell.ScanPage, shell.CurrentPage);
+            // The compiled seed always loads; the note is handed to the Reports page with the OEM module notes.
+            Assert.Matches(@"^\d+ well-known SPNs \(compiled seed\)\.", shell.ReportsPage.OemNotes);
         }
         finally
         {

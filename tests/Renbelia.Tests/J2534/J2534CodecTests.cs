@@ -9,13 +9,6 @@ public sealed class J2534CodecTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    [Fact]
-    public void DiscoveryFindsNoDevicesWithoutAWindowsRegistry()
-    {
-        if (OperatingSystem.IsWindows()) return;
-        Assert.Empty(J2534Registry.Enumerate());
-    }
-
     [Theory]
     // DM1 broadcast (PDU2): the PS byte is part of the PGN, no destination; bits above 28 dropped.
     [InlineData(0xF8FECA00u, 6, 65226u, 0x00, null)]

@@ -23,16 +23,6 @@ public class PdfReportGeneratorTests
     }
 
     [Fact]
-    public void SampleReportHoldsVinFaultCodeAndPageCount()
-    {
-        var pages = Render(SampleReport.Build());
-
-        Assert.Contains("VIN: 1XKAD49X0MJ000000", pages[0]);
-        Assert.Contains("SPN 3251 FMI 2", string.Concat(pages));
-        Assert.Contains($"{pages.Count} / {pages.Count}", pages[^1]);
-    }
-
-    [Fact]
     public void LongReportFlowsOntoFurtherPagesEachWithHeaderAndPageNumber()
     {
         var sample = SampleReport.Build();
@@ -46,6 +36,7 @@ public class PdfReportGeneratorTests
             Assert.Contains("VIN: 1XKAD49X0MJ000000", pages[i]);
             Assert.Contains($"{i + 1} / {pages.Count}", pages[i]);
         }
+        Assert.Contains("SPN 3251 FMI 2", string.Concat(pages));
         Assert.Contains("Reading 120", pages[^1]);
     }
 }

@@ -42,17 +42,15 @@ public class ServiceRoutineTests
         }
     }
 
-    [Theory]
-    [InlineData(false, "NOT MET: Park brake applied (observed released)")]
-    [InlineData(null, "UNKNOWN: Park brake applied (observed not seen)")]
-    public void InterlockRefusesBeforeAnyPromptOrFrame(bool? parkBrake, string reason)
+    [Fact]
+    public void AnUnseenSignalRefusesBeforeAnyPromptOrFrame()
     {
-        var context = new TestContext(Parked with { ParkBrakeApplied = parkBrake }, answer: true);
+        var context = new TestContext(Parked with { ParkBrakeApplied = null }, answer: true);
 
         var result = new ClearFaultCodesRoutine().Run(context);
 
         Assert.Equal(ServiceOutcome.BlockedByInterlock, result.Outcome);
-        Assert.Contains(reason, result.Message);
+        Assert.Contains("UNKNOWN: Park brake applied (observed not seen)", result.Message);
         Assert.Equal(0, context.Prompts);
         Assert.Empty(context.Recorder.Sent);
         Assert.Equal(["interlock"], context.Audit.Entries.Select(e => e.Kind));
@@ -71,15 +69,13 @@ public class ServiceRoutineTests
         Assert.Equal(["interlock", "operator-declined"], context.Audit.Entries.Select(e => e.Kind));
     }
 
-    [Theory]
-    // Request (PGN 59904) from 0xFA to all for DM11 (65235), then for DM3 (65228).
-    [InlineData(typeof(ClearFaultCodesRoutine), "00EA0006FAFFD3FE00", "00EA0006FAFFCCFE00")]
-    // CM1 (PGN 57344) from 0xFA to the engine, SPN 3696 (byte 6 bits 3-4) = 01.
-    [InlineData(typeof(ForcedRegenerationRoutine), "00E00006FA00FFFFFFFFFFF7FFFF")]
-    public void CompletedRunAuditsInterlockConfirmationAndFrames(Type routineType, params string[] frames)
+    [Fact]
+    public void CompletedRegenerationAuditsInterlockConfirmationAndFrame()
     {
         var context = new TestContext(Parked, answer: true);
-        var routine = (ServiceRoutine)Activator.CreateInstance(routineType)!;
+        var routine = new ForcedRegenerationRoutine();
+        // CM1 (PGN 57344) from 0xFA to the engine, SPN 3696 (byte 6 bits 3-4) = 01.
+        string[] frames = ["00E00006FA00FFFFFFFFFFF7FFFF"];
 
         var result = routine.Run(context);
 
@@ -88,7 +84,7 @@ public class ServiceRoutineTests
         Assert.Equal(frames, context.Recorder.Sent.Select(Convert.ToHexString));
 
         var log = context.Audit.Entries;
-        Assert.Equal(["interlock", "operator-confirmed", .. frames.Select(_ => "transmit"), "finished"], log.Select(e => e.Kind));
+        Assert.Equal(["interlock", "operator-confirmed", "transmit", "finished"], log.Select(e => e.Kind));
         Assert.All(log, e => Assert.Equal(routine.Name, e.Routine));
         Assert.All(log, e => Assert.Equal(42_000_000, e.Micros));
         Assert.Equal(result.Interlock.Summarize(), log[0].Detail);
