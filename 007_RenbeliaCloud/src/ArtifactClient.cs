@@ -201,18 +201,14 @@ public sealed class ArtifactClient
         }
     }
 
-    /// <summary>The same reading of a refusal as <see cref="JobSync"/>: a 4xx other than 401, 408
-    /// and 429 is for good, everything else waits for a later pass.</summary>
+    /// <summary>The same reading of a refusal as <see cref="JobSync"/>: a refusal for good sets the
+    /// report aside, everything else waits for a later pass.</summary>
     private async Task<SyncOutcome> Refused(HttpResponseMessage response, CancellationToken ct)
     {
-        var status = (int)response.StatusCode;
-        if (status >= 400 && status < 500
-            && response.StatusCode is not System.Net.HttpStatusCode.Unauthorized
-                and not System.Net.HttpStatusCode.RequestTimeout
-                and not System.Net.HttpStatusCode.TooManyRequests)
+        if (JobSync.IsRefusedForGood(response.StatusCode))
         {
             var detail = await response.Content.ReadAsStringAsync(ct);
-            Log?.Invoke($"The server refused a report ({status}): {detail}");
+            Log?.Invoke($"The server refused a report ({(int)response.StatusCode}): {detail}");
             return SyncOutcome.Rejected;
         }
         return SyncOutcome.Deferred;

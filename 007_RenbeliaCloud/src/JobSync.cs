@@ -191,10 +191,7 @@ public sealed class JobSync
             // 401 is not classed as a rejection: it means the sign-in window has
             // closed, and the right thing is to keep the job and ask again later
             // rather than discard it.
-            if (status >= 400 && status < 500
-                && response.StatusCode is not System.Net.HttpStatusCode.Unauthorized
-                    and not System.Net.HttpStatusCode.RequestTimeout
-                    and not System.Net.HttpStatusCode.TooManyRequests)
+            if (IsRefusedForGood(response.StatusCode))
             {
                 // The response body is logged as it arrives, so whatever the server puts in it
                 // will appear in the log.
@@ -213,6 +210,13 @@ public sealed class JobSync
             return SyncOutcome.Deferred;
         }
     }
+
+    /// <summary>A 4xx other than 401, 408 and 429: the server will not take this upload and will not relent.</summary>
+    internal static bool IsRefusedForGood(System.Net.HttpStatusCode code) =>
+        (int)code is >= 400 and < 500
+        && code is not System.Net.HttpStatusCode.Unauthorized
+            and not System.Net.HttpStatusCode.RequestTimeout
+            and not System.Net.HttpStatusCode.TooManyRequests;
 
     private void Delete(string file)
     {
