@@ -376,9 +376,22 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void ToggleJump() => IsJumpOpen = !IsJumpOpen;
 
-    /// <summary>Escape closes the agent sidebar; false when it was not open.</summary>
+    /// <summary>A page chosen in the jump view: shown as the rail shows it, and the view closes.</summary>
+    [RelayCommand]
+    private void Jump(NavigationItem item)
+    {
+        SelectedNavigation = item;
+        IsJumpOpen = false;
+    }
+
+    /// <summary>Escape closes the jump view, else the agent sidebar; false when neither was open.</summary>
     public bool HandleEscape()
     {
+        if (IsJumpOpen)
+        {
+            IsJumpOpen = false;
+            return true;
+        }
         if (!Agent.IsOpen)
         {
             return false;

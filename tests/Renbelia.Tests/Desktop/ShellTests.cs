@@ -65,6 +65,22 @@ public sealed class ShellTests : IDisposable
     }
 
     [Fact]
+    public void J_opens_the_jump_view_a_chosen_page_is_shown_and_Escape_closes_it_before_the_sidebar()
+    {
+        _shell.ToggleJumpCommand.Execute(null);
+        Assert.True(_shell.IsJumpOpen);
+        _shell.JumpCommand.Execute(_shell.Navigation[2]);
+        Assert.Same(_shell.FaultsPage, _shell.CurrentPage);
+        Assert.False(_shell.IsJumpOpen);
+
+        _shell.Agent.IsOpen = true;
+        _shell.ToggleJumpCommand.Execute(null);
+        Assert.True(_shell.HandleEscape());
+        Assert.False(_shell.IsJumpOpen);
+        Assert.True(_shell.Agent.IsOpen);
+    }
+
+    [Fact]
     public void Window_placement_saved_on_close_comes_back_at_the_next_start()
     {
         var dir = Directory.CreateTempSubdirectory("renbelia-shell-").FullName;
