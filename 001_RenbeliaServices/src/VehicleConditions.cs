@@ -86,9 +86,9 @@ public sealed class VehicleConditionsTracker
                 }
                 case 65265 when message.Data.Length >= 3:
                 {
-                    // Park brake state in bits 5-6 of the first byte, wheel-based vehicle
+                    // Park brake state in bits 3-4 of the first byte, wheel-based vehicle
                     // speed in the two bytes after it.
-                    var brakeState = (message.Data[0] >> 4) & 0x3;
+                    var brakeState = (message.Data[0] >> 2) & 0x3;
                     // State 3 leaves the previous reading unchanged; only state 1 counts as
                     // applied, so state 2 is stored as not applied.
                     if (brakeState is not 3)

@@ -71,23 +71,40 @@ public sealed class BrokerLink : IVehicleLink, IJ1939AddressClaiming
             UseShellExecute = false,
         }) ?? throw new InvalidOperationException("Failed to start the broker process.");
 
-        // Wait for the broker to connect, but don't hang forever if it dies early.
-        if (!WaitForConnection(_pipe, TimeSpan.FromSeconds(10)))
-            throw new TimeoutException("The broker did not connect.");
+        try
+        {
+            // Wait for the broker to connect, but don't hang forever if it dies early.
+            if (!WaitForConnection(_pipe, TimeSpan.FromSeconds(10)))
+                throw new TimeoutException("The broker did not connect.");
 
-        // The reader thread must be running before the first Command. Only ReadLoop sets
-        // _responseReady, so without it the Connect command always times out.
-        _stop = false;
-        _reader = new Thread(ReadLoop) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
-        _reader.Start();
+            // The reader thread must be running before the first Command. Only ReadLoop sets
+            // _responseReady, so without it the Connect command always times out.
+            _stop = false;
+            _reader = new Thread(ReadLoop) { IsBackground = true, Priority = ThreadPriority.AboveNormal };
+            _reader.Start();
 
-        var baud = options.BaudKbps?.ToString() ?? "";
-        // Newline-separated fields in the order BrokerProtocol.Connect lists. With no baud the
-        // last line is empty.
-        var payload = $"{_apiName}\n{_deviceId}\n{protocol}\n{baud}";
-        var (type, resp) = Command(BrokerProtocol.Connect, Encoding.UTF8.GetBytes(payload));
-        if (type == BrokerProtocol.Error)
-            throw new InvalidOperationException("Broker connect failed: " + Encoding.UTF8.GetString(resp));
+            var baud = options.BaudKbps?.ToString() ?? "";
+            // Newline-separated fields in the order BrokerProtocol.Connect lists. With no baud the
+            // last line is empty.
+            var payload = $"{_apiName}\n{_deviceId}\n{protocol}\n{baud}";
+            var (type, resp) = Command(BrokerProtocol.Connect, Encoding.UTF8.GetBytes(payload));
+            if (type == BrokerProtocol.Error)
+                throw new InvalidOperationException("Broker connect failed: " + Encoding.UTF8.GetString(resp));
+        }
+        catch
+        {
+            // A failed connect ends this broker, its pipe and the reader, so a retry starts clean.
+            _stop = true;
+            _pipe.Dispose();
+            _reader?.Join(TimeSpan.FromSeconds(2));
+            if (!_process.WaitForExit(2000))
+            {
+                try { _process.Kill(); } catch (InvalidOperationException) { }
+            }
+            _process.Dispose();
+            _process = null;
+            throw;
+        }
 
         Protocol = protocol;
         IsConnected = true;
@@ -125,7 +142,11 @@ public sealed class BrokerLink : IVehicleLink, IJ1939AddressClaiming
     /// 5 s pass.
     /// </summary>
     public void Send(ReadOnlySpan<byte> message, bool blocking = false)
-        => Command(BrokerProtocol.Send, message.ToArray());
+    {
+        var (type, resp) = Command(BrokerProtocol.Send, message.ToArray());
+        if (type == BrokerProtocol.Error)
+            throw new InvalidOperationException("Broker send failed: " + Encoding.UTF8.GetString(resp));
+    }
 
     public bool TryRead(out BusFrame frame)
     {

@@ -19,7 +19,7 @@ public sealed class IniFile
         // Keys that appear before any header go into the "" section. SectionNames hides that
         // section.
         ini._sections[""] = current;
-        foreach (var raw in File.ReadLines(path))
+        foreach (var raw in File.ReadLines(path, System.Text.Encoding.Latin1))
         {
             var line = raw.Trim();
             if (line.Length == 0 || line[0] is ';' or '#') continue;

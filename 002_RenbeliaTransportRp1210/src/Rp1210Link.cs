@@ -25,6 +25,8 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
     /// -1 marks no open client. IsConnected and EnsureConnected both test for a negative id.
     /// </summary>
     private short _clientId = -1;
+    /// <summary>True while the driver echoes sent messages; only then does a record carry the echo byte.</summary>
+    private bool _echoOn;
     private bool _disposed;
 
     public string AdapterName => _adapter.VendorName + " / " + _device.Description;
@@ -84,11 +86,13 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
         // Dispose still closes the client.
         _native.SendCommand(Rp1210Commands.SetAllFiltersToPass, _clientId, [], 0);
 
+        _echoOn = false;
         if (options.EchoTransmitted)
         {
             try
             {
                 _native.SendCommand(Rp1210Commands.EchoTransmittedMessages, _clientId, [Rp1210Commands.EchoOn], 1);
+                _echoOn = true;
             }
             catch (Rp1210Exception)
             {
@@ -121,37 +125,41 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
 
     public void Disconnect()
     {
-        if (_native is null || _clientId < 0) return;
-        try
+        // Under _clientLock, so no read or send on another thread is inside the driver meanwhile.
+        lock (_clientLock)
         {
-            _native.ClientDisconnect(_clientId);
-        }
-        finally
-        {
-            // Runs even when ClientDisconnect throws, so the id and DLL are always released. The
-            // exception still propagates.
-            _clientId = -1;
-            _native.Dispose();
-            _native = null;
+            if (_native is null || _clientId < 0) return;
+            try
+            {
+                _native.ClientDisconnect(_clientId);
+            }
+            finally
+            {
+                // Runs even when ClientDisconnect throws, so the id and DLL are always released. The
+                // exception still propagates.
+                _clientId = -1;
+                _native.Dispose();
+                _native = null;
+            }
         }
     }
 
     public void Send(ReadOnlySpan<byte> message, bool blocking = false)
     {
-        EnsureConnected();
         var buffer = message.ToArray();
         lock (_clientLock)
         {
+            EnsureConnected();
             _native!.SendMessage(_clientId, buffer, buffer.Length, blocking);
         }
     }
 
     public bool TryRead(out BusFrame frame)
     {
-        EnsureConnected();
         int bytes;
         lock (_clientLock)
         {
+            EnsureConnected();
             // Non-blocking read. The return value is the byte count, and 0 means no message is
             // waiting.
             bytes = _native!.ReadMessage(_clientId, _rxBuffer, blocking: false);
@@ -176,7 +184,7 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
             AdapterTicks = ticks,
             AdapterMicros = ticks * _adapter.TimeStampWeight,
             Protocol = Protocol,
-            IsEcho = bytes > 4 && raw[4] == 1,
+            IsEcho = _echoOn && raw[4] == 1,
             Raw = raw,
         };
         return true;
@@ -184,10 +192,10 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
 
     public void SendCommand(int commandNumber, ReadOnlySpan<byte> payload)
     {
-        EnsureConnected();
         var buffer = payload.ToArray();
         lock (_clientLock)
         {
+            EnsureConnected();
             // The cast to short wraps for command numbers above 32767.
             _native!.SendCommand((short)commandNumber, _clientId, buffer, buffer.Length);
         }
@@ -197,7 +205,6 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
 
     public void ClaimAddress(byte sourceAddress, ulong name, bool blockUntilComplete = true)
     {
-        EnsureConnected();
         // Layout is the address, then the 8-byte NAME little-endian, then the blocking mode from
         // Rp1210Commands.
         var message = new byte[10];
@@ -209,23 +216,27 @@ public sealed class Rp1210Link : IVehicleLink, IJ1939AddressClaiming
 
         lock (_clientLock)
         {
+            EnsureConnected();
             _native!.SendCommand(Rp1210Commands.ProtectJ1939Address, _clientId, message, message.Length);
         }
     }
 
     public void ReleaseAddress(byte sourceAddress)
     {
-        EnsureConnected();
         lock (_clientLock)
         {
+            EnsureConnected();
             _native!.SendCommand(Rp1210Commands.ReleaseJ1939Address, _clientId, [sourceAddress], 1);
         }
     }
 
     public string GetHardwareStatus()
     {
-        EnsureConnected();
-        return _native!.GetHardwareStatus(_clientId);
+        lock (_clientLock)
+        {
+            EnsureConnected();
+            return _native!.GetHardwareStatus(_clientId);
+        }
     }
 
     // ---------------------------------------------------------------

@@ -182,8 +182,8 @@ internal sealed class Rp1210Native : IDisposable
     }
 
     /// <summary>
-    /// The native export fills DLL major and minor before API major and minor, while this tuple is
-    /// named API-first.
+    /// The native export fills DLL major and minor before API major and minor; the tuple is named
+    /// API-first, so the two pairs are swapped on the way out.
     /// </summary>
     public (string ApiMajor, string ApiMinor, string DllMajor, string DllMinor) ReadVersion()
     {
@@ -195,7 +195,7 @@ internal sealed class Rp1210Native : IDisposable
         // The return value is void, so there is no failure signal. Whatever the driver wrote is
         // returned trimmed.
         _readVersion(a, b, c, d);
-        return (a.ToString().Trim(), b.ToString().Trim(), c.ToString().Trim(), d.ToString().Trim());
+        return (c.ToString().Trim(), d.ToString().Trim(), a.ToString().Trim(), b.ToString().Trim());
     }
 
     public string GetHardwareStatus(short clientId)

@@ -80,7 +80,7 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         // Vehicle speed (PGN 65265) and transmission status (PGN 61445) from address 3.
         emitters.Add(new Emitter(100_000, 5_000, (micros, _) =>
         {
-            byte[] data = { 0x10, 0x00, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            byte[] data = { 0x04, 0x00, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 65265, 6, 3, 255, data);
         }));
         emitters.Add(new Emitter(100_000, 6_000, (micros, _) =>

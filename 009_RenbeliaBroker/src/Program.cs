@@ -37,9 +37,10 @@ internal static class Program
             return 1;
         }
 
+        NamedPipeClientStream? pipe = null;
         try
         {
-            using var pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut, PipeOptions.Asynchronous);
+            pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut, PipeOptions.Asynchronous);
             // Waits at most 10 seconds for the tool's pipe server; a timeout throws and exits with
             // code 2.
             pipe.Connect(10_000);
@@ -54,7 +55,9 @@ internal static class Program
         }
         finally
         {
+            // The reader writes to the pipe, so it is stopped before the pipe is disposed.
             Shutdown();
+            pipe?.Dispose();
         }
     }
 
@@ -125,6 +128,8 @@ internal static class Program
         var device = adapter.Devices.FirstOrDefault(d => d.DeviceId == deviceId) ?? adapter.Devices.FirstOrDefault();
         if (device is null) { WriteError(pipe, "adapter '" + apiName + "' has no device"); return; }
 
+        // A second connect in one session replaces the first: its reader and link are ended first.
+        Shutdown();
         _link = new Rp1210Link(adapter, device);
         // EchoTransmitted asks the adapter to echo sent messages, so the tool sees its own
         // transmissions among the forwarded frames.

@@ -10,11 +10,12 @@
  *    Protect_J1939_Address (the claim is sent on the bus; the controller's own address is lost),
  *    Release_J1939_Address.
  *  - RP1210_SendMessage puts a J1939 message (PGN 3 bytes LE, how/priority, SA, DA, data) on the
- *    bus: the sender gets it back with echo byte 1 when echo is on, other clients get it with 0.
+ *    bus: the sender gets it back with echo byte 1 when echo is on, other clients with echo on get
+ *    it with 0; a client with echo off gets no echo byte.
  *    A Request (PGN 59904) for Address Claimed (PGN 60928), global or to the controller, is
  *    answered with the controller's claim.
  *  - RP1210_ReadMessage returns one record: 4-byte big-endian timestamp in 100 us ticks (the
- *    TimeStampWeight in the vendor INI), the echo byte, then the message as sent.
+ *    TimeStampWeight in the vendor INI), the echo byte (with echo on), then the message as sent.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -116,8 +117,8 @@ static void bus_put(const uint8_t *msg, int len, int sender)
         r->bytes[2] = (uint8_t)(ts >> 8);
         r->bytes[3] = (uint8_t)ts;
         r->bytes[4] = i == sender ? 1 : 0;
-        memcpy(r->bytes + 5, msg, (size_t)len);
-        r->len = 5 + len;
+        memcpy(r->bytes + 4 + c->echo, msg, (size_t)len);
+        r->len = 4 + c->echo + len;
         c->count++;
     }
     pthread_cond_broadcast(&arrived);

@@ -11,6 +11,7 @@ public sealed class Rp1210StandInTests(StandInFolder folder)
 {
     private const byte Tool = 0xF9;
     private static readonly ulong ToolName = J1939Name.BuildForDiagnosticTool(705559u);
+    private static readonly string Broker = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "renbelia-broker.exe" : "renbelia-broker");
 
     [Fact]
     public void Registry_reads_master_and_vendor_ini()
@@ -93,6 +94,27 @@ public sealed class Rp1210StandInTests(StandInFolder folder)
     }
 
     [Fact]
+    public void Without_echo_a_received_frame_whose_first_byte_is_1_is_not_an_echo()
+    {
+        StandInFolder.In(folder.Path, () =>
+        {
+            var adapter = Assert.Single(Rp1210Registry.Enumerate());
+            using var quiet = new Rp1210Link(adapter, adapter.Devices[0]);
+            using var sender = new Rp1210Link(adapter, adapter.Devices[0]);
+            quiet.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k with { EchoTransmitted = false });
+            sender.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k);
+
+            // PGN 0xFF01 puts 0x01 first, where an echo byte would stand.
+            var message = J1939Message.BuildForTransmit(0xFF01, 6, Tool, 0xFF, [1, 2, 3]);
+            sender.Send(message);
+
+            Assert.True(quiet.TryRead(out var frame));
+            Assert.False(frame.IsEcho);
+            Assert.Equal(message, frame.AfterTimestamp.ToArray());
+        });
+    }
+
+    [Fact]
     public void Link_reports_a_refused_connect_with_the_driver_text_and_can_retry()
     {
         StandInFolder.In(folder.Path, () =>
@@ -113,10 +135,9 @@ public sealed class Rp1210StandInTests(StandInFolder folder)
     [Fact]
     public void BrokerLink_connects_through_the_broker_and_receives_a_frame()
     {
-        var broker = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "renbelia-broker.exe" : "renbelia-broker");
         StandInFolder.In(folder.Path, () =>
         {
-            using var link = new BrokerLink("RENSTUB", 1, broker);
+            using var link = new BrokerLink("RENSTUB", 1, Broker);
             link.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k);
             link.ClaimAddress(Tool, ToolName);
             link.Send(J1939Message.BuildRequest(J1939Pgn.AddressClaimed, Tool));
@@ -130,8 +151,22 @@ public sealed class Rp1210StandInTests(StandInFolder folder)
             }
             Assert.Equal(J1939Pgn.AddressClaimed, answer.Pgn);
             Assert.Equal(0, answer.SourceAddress);
+            // The stand-in refuses a message shorter than its 6-byte header; the broker's error reply reaches the caller.
+            Assert.Throws<InvalidOperationException>(() => link.Send(new byte[3]));
             link.Disconnect();
             Assert.False(link.IsConnected);
+        });
+    }
+
+    [Fact]
+    public void BrokerLink_ends_the_broker_when_the_connect_is_refused()
+    {
+        StandInFolder.In(folder.Path, () =>
+        {
+            using var link = new BrokerLink("NOPE", 1, Broker);
+            var ex = Assert.Throws<InvalidOperationException>(() => link.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k));
+            Assert.Contains("no adapter 'NOPE'", ex.Message);
+            Assert.Empty(Process.GetProcessesByName("renbelia-broker"));
         });
     }
 }

@@ -104,7 +104,7 @@ public class ServiceRoutineTests
         Assert.Equal(TimeSpan.MaxValue, tracker.Snapshot(0).Age);
 
         // 65265: park brake applied, 0 km/h at t = 1 s; 61444: 0x1900 × 0.125 = 800 rpm at t = 2.5 s.
-        tracker.Observe(Message(65265, 1_000_000, 0x10, 0x00, 0x00));
+        tracker.Observe(Message(65265, 1_000_000, 0x04, 0x00, 0x00));
         tracker.Observe(Message(61444, 2_500_000, 0xF0, 0xFF, 0xFF, 0x00, 0x19));
         var snapshot = tracker.Snapshot(4_000_000);
 
