@@ -88,9 +88,9 @@ public static class Checksum
     {
         uint xor = 0;
         // Only whole 4-byte words are XORed; trailing bytes when Length is not a multiple of 4 are
-        // ignored. A word is skipped only when its first byte lies in the store.
+        // ignored. A word is skipped when any of its bytes lies in the store.
         for (long a = start; a + 4 <= end; a += 4)
-            if (!inStore(a)) xor ^= (uint)(long)image.ReadRaw(a, ValueType.ULong, order);
+            if (!inStore(a) && !inStore(a + 1) && !inStore(a + 2) && !inStore(a + 3)) xor ^= (uint)(long)image.ReadRaw(a, ValueType.ULong, order);
         return xor;
     }
 

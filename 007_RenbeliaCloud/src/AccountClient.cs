@@ -140,7 +140,7 @@ public sealed class AccountClient
             return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/auth/me");
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/auth/logout");
             request.Headers.Add("cookie", SessionCookie + "=" + token);
             // The response is not checked; a rejected sign-out is treated the same as an
             // unreachable server.

@@ -129,11 +129,15 @@ public sealed class JobSync
             // finishes and is counted.
             if (ct.IsCancellationRequested) break;
 
+            // A job queued again under the same ClientRef while this copy is in flight replaces the
+            // file; that newer version is not cleared with the older one and goes on a later pass.
+            var written = File.GetLastWriteTimeUtc(file);
             var outcome = await UploadAsync(file, token, ct);
+            var replaced = File.GetLastWriteTimeUtc(file) != written;
             switch (outcome)
             {
                 case SyncOutcome.Uploaded:
-                    Delete(file);
+                    if (!replaced) Delete(file);
                     uploaded++;
                     break;
 
@@ -141,7 +145,7 @@ public sealed class JobSync
                     // The server will not take this job and will not relent, so
                     // retrying it forever only stops the jobs behind it from
                     // going. Set it aside where the user can find it.
-                    SetAside(file);
+                    if (!replaced) SetAside(file);
                     rejected++;
                     break;
 

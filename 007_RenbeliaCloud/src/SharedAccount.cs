@@ -112,12 +112,12 @@ public static class SharedAccount
     }
 
     /// <summary>
-    /// Remove the session, if there is one.
+    /// Remove the session, if there is one. A file that cannot be deleted is thrown to the caller:
+    /// the other products would still read it as signed in.
     /// </summary>
     public static void SignOut()
     {
-        try { if (File.Exists(FilePath)) File.Delete(FilePath); }
-        catch { }
+        if (File.Exists(FilePath)) File.Delete(FilePath);
     }
 
     /// <summary>
@@ -132,28 +132,25 @@ public static class SharedAccount
         Write(session with { ValidatedAt = now, OfflineUntil = offlineUntil });
     }
 
-    public static void SwitchOrg(string? orgId, string? orgName)
+    public static void SwitchOrg(string? orgId, string? orgName, string? orgKind = null)
     {
         var session = Load();
         if (session is null) return;
-        Write(session with { ActiveOrgId = orgId, ActiveOrgName = orgName });
+        Write(session with { ActiveOrgId = orgId, ActiveOrgName = orgName, ActiveOrgKind = orgKind });
     }
 
     /// <summary>
     /// Write to a temp path and move it into place. Moving a file over an existing
     /// one is atomic on NTFS, so another product reading at the same moment sees
-    /// either the old session or the new — never a half-written one.
+    /// either the old session or the new — never a half-written one. A failed write is thrown to
+    /// the caller, which would otherwise take the session as stored.
     /// </summary>
     private static void Write(AccountSession session)
     {
-        try
-        {
-            System.IO.Directory.CreateDirectory(Directory);
-            var temp = FilePath + ".tmp";
-            File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(session, Json));
-            File.Move(temp, FilePath, overwrite: true);
-        }
-        catch { }
+        System.IO.Directory.CreateDirectory(Directory);
+        var temp = FilePath + ".tmp";
+        File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(session, Json));
+        File.Move(temp, FilePath, overwrite: true);
     }
 
     /// <summary>

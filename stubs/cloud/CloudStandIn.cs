@@ -9,7 +9,8 @@
 //   PUT  /upload/<artifactId>            stores the bytes as <folder>/artifacts/<artifactId>.data
 //   POST /api/artifacts/<id>/complete    (bearer) checks the stored bytes against the reservation
 //   POST /api/auth/login                 sets the hd_session cookie for the one account it was started with
-//   GET  /api/auth/me, POST /api/auth/me the session's account / ends the session
+//   GET  /api/auth/me                    the session's account
+//   POST /api/auth/logout                ends the session
 //
 // Usage: renbelia-cloud-stub [port] [folder] [email password]   (port 0 picks a free one)
 // then start the desktop with HYPERDIAG_API=http://127.0.0.1:<port>.
@@ -97,7 +98,7 @@ public sealed class CloudStandIn : IDisposable
                     : (401, Error("Sign-in required.")),
                 ("POST", "/api/auth/login") => Login(ReadText(request), response),
                 ("GET", "/api/auth/me") => Session(request) is not null ? (200, Me()) : (401, Error("Not signed in.")),
-                ("POST", "/api/auth/me") => SignOut(request),
+                ("POST", "/api/auth/logout") => SignOut(request),
                 _ => (404, Error("Not found.")),
             };
             Console.WriteLine($"{request.HttpMethod} {path} -> {status}");

@@ -19,13 +19,15 @@ public static class SpnKnowledgeLoader
         foreach (var directory in Directories())
         {
             if (!Directory.Exists(directory)) continue;
+            // Files beside the program are the shipped annex; the per-user folder is anyone's to
+            // write, so its definitions are community ones, to be verified before relied on.
+            var provenance = directory.StartsWith(AppContext.BaseDirectory, StringComparison.Ordinal)
+                ? KnowledgeProvenance.LicensedAnnex : KnowledgeProvenance.Community;
             foreach (var file in Directory.EnumerateFiles(directory, "*.json"))
             {
                 try
                 {
-                    // Every file is tagged as verified against the spec, whichever of the two
-                    // folders it came from.
-                    int loaded = spns.LoadFromJson(file, KnowledgeProvenance.LicensedAnnex);
+                    int loaded = spns.LoadFromJson(file, provenance);
                     messages.Add($"Loaded {loaded} SPN definition(s) from {Path.GetFileName(file)}.");
                 }
                 catch (Exception ex)

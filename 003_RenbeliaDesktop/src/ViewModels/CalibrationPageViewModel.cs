@@ -310,9 +310,11 @@ public sealed partial class MapCellViewModel : ObservableObject
         Row = row;
         Col = col;
         Heat = heat;
-        // Value is set last, through the property, so OnValueChanged runs here and commits the
-        // loaded value back through the owner while construction is still in progress.
+        // The loaded value is shown as it is: the flag keeps OnValueChanged from committing it
+        // back through the owner, which would rewrite the image just by viewing the map.
+        _suppress = true;
         Value = value;
+        _suppress = false;
     }
 
     /// <summary>

@@ -218,8 +218,9 @@ public partial class MainViewModel : ViewModelBase
         _sync.Log += line => Dispatcher.UIThread.Post(() => DiagnosticLog.Info(line));
         _artifacts.Log += line => Dispatcher.UIThread.Post(() => DiagnosticLog.Info(line));
         // AutoReset restarts the two-minute interval whether or not the previous drain has
-        // finished, so a slow upload pass can overlap the next tick.
-        _syncTimer.Elapsed += async (_, _) => await DrainSyncAsync();
+        // finished, so a slow upload pass can overlap the next tick. The timer ticks on a pool
+        // thread; the pass is posted to the UI thread, where it sets the bound SyncStatus.
+        _syncTimer.Elapsed += (_, _) => Dispatcher.UIThread.Post(() => _ = DrainSyncAsync());
         _syncTimer.AutoReset = true;
         _syncTimer.Start();
         // Not awaited, so the constructor returns before the upload pass ends; SyncStatus is set
@@ -431,7 +432,7 @@ public partial class MainViewModel : ViewModelBase
 
         // Prefer a real, usable adapter over the demo: if a device is plugged in, scanning a real
         // vehicle is the likely intent. Fall back to the demo only when nothing physical is usable.
-        SelectedSource ??= Sources.FirstOrDefault(s => s.Kind == VehicleSourceKind.Adapter && s.IsUsable)
+        SelectedSource ??= Sources.FirstOrDefault(s => (s.Kind is VehicleSourceKind.Adapter or VehicleSourceKind.J2534) && s.IsUsable)
                           ?? Sources.FirstOrDefault(s => s.Kind == VehicleSourceKind.Demo)
                           ?? Sources.FirstOrDefault(s => s.IsUsable)
                           ?? Sources.FirstOrDefault();

@@ -144,4 +144,17 @@ public sealed class A2lCalibrationTests : IDisposable
         image.Save(path);
         Assert.True(Checksum.Verify(CalibrationImage.Load(path, 0x8000), region));
     }
+
+    [Fact]
+    public void Xor32LeavesOutEveryWordTheStoredChecksumTouches()
+    {
+        var image = new CalibrationImage(Encoding.ASCII.GetBytes("0123456789ABCDEF"), 0x8000, ByteOrder.BigEndian);
+        var region = new ChecksumRegion
+        {
+            Name = "cal", StartAddress = 0x8000, Length = 16, Algorithm = ChecksumAlgorithm.Xor32,
+            StoreAddress = 0x8006, StoreType = ValueType.ULong, ByteOrder = ByteOrder.BigEndian,
+        };
+        Checksum.Apply(image, region);
+        Assert.True(Checksum.Verify(image, region));
+    }
 }

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Renbelia.Cloud;
 using Renbelia.Stubs.Cloud;
 using Xunit;
@@ -137,6 +140,36 @@ public sealed class CloudTests : IDisposable
 
         await account.SignOutAsync();
         Assert.Null(account.Current);
+
+        // A folder where the session file goes: the session cannot be stored, and sign-in says so.
+        Directory.CreateDirectory(SharedAccount.FilePath);
+        try { await Assert.ThrowsAnyAsync<IOException>(() => account.SignInAsync(Email, Password)); }
+        finally { Directory.Delete(SharedAccount.FilePath); }
+    }
+
+    [Fact]
+    public async Task AJobQueuedAgainWhileItsEarlierCopyUploadsStaysQueued()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var jobs = new JobSync(() => "test-token", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        jobs.Enqueue(Job("job1"));
+        var server = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var request = "";
+            var buffer = new byte[4096];
+            for (int n = 1; n > 0 && !(request.Contains("\r\n\r\n") && request.EndsWith('}'));)
+                request += Encoding.UTF8.GetString(buffer, 0, n = await stream.ReadAsync(buffer));
+            // The newer version is queued while the earlier one is still in flight.
+            jobs.Enqueue(Job("job1"));
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        });
+
+        Assert.Equal((1, 0, 0), await jobs.DrainAsync());
+        await server;
+        Assert.Equal(1, jobs.PendingCount);
     }
 }
 
