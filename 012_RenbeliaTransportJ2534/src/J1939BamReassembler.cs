@@ -28,7 +28,8 @@ public sealed class J1939BamReassembler {
                     DataPgn = dataPgn,
                     TotalSize = size,
                     TotalPackets = packets,
-                    Buffer = new byte[packets * 7]
+                    Buffer = new byte[packets * 7],
+                    Seen = new bool[packets]
                 };
             }
             return null;
@@ -47,10 +48,13 @@ public sealed class J1939BamReassembler {
             // A short TP.DT frame copies only the bytes it has; the rest of that slot stays zero.
             var dataBytes = Math.Min(7, payload.Length - 1);
             payload.Slice(1, dataBytes).CopyTo(s.Buffer.AsSpan(offset, dataBytes));
-            s.HighestSeq = Math.Max(s.HighestSeq, seq);
-            // Completion is judged by the highest sequence seen, not by a count of packets, so a
-            // gap or out-of-order packet still completes once the last number arrives.
-            if (s.HighestSeq >= s.TotalPackets) {
+            if (!s.Seen[seq - 1]) {
+                s.Seen[seq - 1] = true;
+                s.Received++;
+            }
+            // Complete once every packet has arrived, in any order. A transfer that lost a packet
+            // never completes; the next announce from that address replaces it.
+            if (s.Received == s.TotalPackets) {
                 _sessions.Remove(sa);
                 // The buffer is padded to whole packets; only the announced size is returned,
                 // dropping the padding of the last packet.
@@ -64,15 +68,16 @@ public sealed class J1939BamReassembler {
     public void Reset() => _sessions.Clear();
 
     /// <summary>
-    /// One session per source address; holds the announced size, packet count and the buffer that
-    /// packets are written into.
+    /// One session per source address; holds the announced size, packet count, the buffer that
+    /// packets are written into and which packets have arrived.
     /// </summary>
     private sealed class Session {
         public required uint DataPgn;
         public required int TotalSize;
         public required int TotalPackets;
         public required byte[] Buffer;
-        public int HighestSeq;
+        public required bool[] Seen;
+        public int Received;
     }
 }
 

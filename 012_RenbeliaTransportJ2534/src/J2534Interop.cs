@@ -47,15 +47,23 @@ public sealed class J2534Interop : IDisposable
         _library = NativeLibrary.Load(dllPath);
 
         // Each required Bind throws EntryPointNotFoundException on a missing export; the library
-        // handle loaded above is then never freed, because the constructor does not complete.
-        _open = Bind<DOpen>("PassThruOpen");
-        _close = Bind<DClose>("PassThruClose");
-        _connect = Bind<DConnect>("PassThruConnect");
-        _disconnect = Bind<DDisconnect>("PassThruDisconnect");
-        _readMsgs = Bind<DReadMsgs>("PassThruReadMsgs");
-        _writeMsgs = Bind<DWriteMsgs>("PassThruWriteMsgs");
-        _startMsgFilter = Bind<DStartMsgFilter>("PassThruStartMsgFilter");
-        _ioctl = Bind<DIoctl>("PassThruIoctl");
+        // handle loaded above is then freed here, since no instance exists to dispose it.
+        try
+        {
+            _open = Bind<DOpen>("PassThruOpen");
+            _close = Bind<DClose>("PassThruClose");
+            _connect = Bind<DConnect>("PassThruConnect");
+            _disconnect = Bind<DDisconnect>("PassThruDisconnect");
+            _readMsgs = Bind<DReadMsgs>("PassThruReadMsgs");
+            _writeMsgs = Bind<DWriteMsgs>("PassThruWriteMsgs");
+            _startMsgFilter = Bind<DStartMsgFilter>("PassThruStartMsgFilter");
+            _ioctl = Bind<DIoctl>("PassThruIoctl");
+        }
+        catch
+        {
+            NativeLibrary.Free(_library);
+            throw;
+        }
 
         // Optional exports resolve to null instead of throwing, so libraries lacking them still
         // load and the callers below return empty strings.

@@ -94,7 +94,8 @@ public sealed class J2534Link : IVehicleLink
         }
 
         // A new interop is created per connection, and Disconnect disposes it, so a link can be
-        // reconnected after a Disconnect.
+        // reconnected after a Disconnect. What a failed connect left open is released first.
+        Disconnect();
         _api = new J2534Interop(_device.FunctionLibrary);
         _echoWanted = options.EchoTransmitted;
 
@@ -188,8 +189,6 @@ public sealed class J2534Link : IVehicleLink
 
     public void Send(ReadOnlySpan<byte> message, bool blocking = false)
     {
-        EnsureConnected();
-
         // The identifier and payload must together fit in the buffer; 4 bytes of it are reserved
         // for the ID.
         var (id, data) = J1939FrameCodec.ParseTransmit(message);
@@ -206,6 +205,7 @@ public sealed class J2534Link : IVehicleLink
 
         lock (_lock)
         {
+            EnsureConnected();
             // The 100 ms write timeout is spent while holding the lock, so reads wait behind a
             // slow transmit.
             Throw(_api!.WriteMessage(_channelId, in tx, timeoutMs: 100), "PassThruWriteMsgs");
@@ -218,8 +218,6 @@ public sealed class J2534Link : IVehicleLink
     /// </summary>
     public bool TryRead(out BusFrame? frame)
     {
-        EnsureConnected();
-
         frame = null;
 
         int rc;
@@ -228,6 +226,7 @@ public sealed class J2534Link : IVehicleLink
 
         lock (_lock)
         {
+            EnsureConnected();
             // Non-blocking: a Session drives reads on its own cadence and must not stall
             // the caller, so a zero timeout turns "nothing there" into ERR_BUFFER_EMPTY.
             rc = _api!.ReadMessage(_channelId, out msg, timeoutMs: 0, out received);

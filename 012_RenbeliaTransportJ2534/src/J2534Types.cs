@@ -138,8 +138,8 @@ public static class J2534Error
     public const int ERR_CHANNEL_IN_USE = 0x14;
     public const int ERR_MSG_PROTOCOL_ID = 0x15;
 
-    public const int ERR_NULL_ADDRESS = 0x16;
-    public const int ERR_MK_PROTOCOL_FALLBACK = 0x17;
+    public const int ERR_INVALID_FILTER_ID = 0x16;
+    public const int ERR_NO_FLOW_CONTROL = 0x17;
     public const int ERR_INVALID_BAUDRATE = 0x19;
 
     /// <summary>Human-readable name for a return code, for logs and diagnostics.</summary>
@@ -167,8 +167,8 @@ public static class J2534Error
         ERR_PIN_INVALID => "ERR_PIN_INVALID",
         ERR_CHANNEL_IN_USE => "ERR_CHANNEL_IN_USE",
         ERR_MSG_PROTOCOL_ID => "ERR_MSG_PROTOCOL_ID",
-        ERR_NULL_ADDRESS => "ERR_NULL_ADDRESS",
-        ERR_MK_PROTOCOL_FALLBACK => "ERR_MK_PROTOCOL_FALLBACK",
+        ERR_INVALID_FILTER_ID => "ERR_INVALID_FILTER_ID",
+        ERR_NO_FLOW_CONTROL => "ERR_NO_FLOW_CONTROL",
         ERR_INVALID_BAUDRATE => "ERR_INVALID_BAUDRATE",
         _ => $"Unknown 0x{code:X2}",
     };

@@ -88,10 +88,17 @@ public sealed class BusTraceWriter : IDisposable
             return;
         }
 
-        // Set before flushing so that a throwing flush is not retried on a second Dispose.
+        // Set before flushing so that a throwing flush is not retried on a second Dispose; the
+        // writer and file are closed even then.
         _disposed = true;
-        _writer.Flush();
-        _writer.Dispose();
+        try
+        {
+            _writer.Flush();
+        }
+        finally
+        {
+            _writer.Dispose();
+        }
     }
 }
 

@@ -83,42 +83,52 @@ public sealed class AstraClient : IVehicleLink
         if (IsConnected) throw new InvalidOperationException("Astra link is already connected.");
 
         _tcp = new TcpClient();
-        _tcp.Connect(_host, _port);
-        _tcp.NoDelay = true;
-        _stream = _tcp.GetStream();
+        try
+        {
+            _tcp.Connect(_host, _port);
+            _tcp.NoDelay = true;
+            _stream = _tcp.GetStream();
 
-        AstraProtocol.WriteText(_stream, 1,
-            _token.Length > 0 ? $"Renbelia\n{_token}" : "Renbelia");
-        // Message type 129 is the handshake reply and 131 a refusal; a refusal's payload is shown
-        // as the error text, while an empty payload means the stream ended before any answer
-        // arrived.
-        if (!Expect(129, out var reply))
-            throw new InvalidOperationException(reply.Length > 0
-                ? Encoding.UTF8.GetString(reply) : "Astra host did not answer the handshake.");
-        string[] lines = Encoding.UTF8.GetString(reply).Split('\n');
-        // An unparsable first line is let through, and only a version that parses to something
-        // other than 1 aborts the connection.
-        if (lines.Length > 0 && int.TryParse(lines[0], out int version) && version != 1)
-            throw new InvalidOperationException(
-                $"Astra host speaks protocol v{version}; this build speaks v1.");
-        // The second reply line, when present, replaces the host string given to the constructor
-        // in the display name.
-        if (lines.Length > 1) AdapterName = $"Astra @ {lines[1]}";
+            AstraProtocol.WriteText(_stream, 1,
+                _token.Length > 0 ? $"Renbelia\n{_token}" : "Renbelia");
+            // Message type 129 is the handshake reply and 131 a refusal; a refusal's payload is shown
+            // as the error text, while an empty payload means the stream ended before any answer
+            // arrived.
+            if (!Expect(129, out var reply))
+                throw new InvalidOperationException(reply.Length > 0
+                    ? Encoding.UTF8.GetString(reply) : "Astra host did not answer the handshake.");
+            string[] lines = Encoding.UTF8.GetString(reply).Split('\n');
+            // An unparsable first line is let through, and only a version that parses to something
+            // other than 1 aborts the connection.
+            if (lines.Length > 0 && int.TryParse(lines[0], out int version) && version != 1)
+                throw new InvalidOperationException(
+                    $"Astra host speaks protocol v{version}; this build speaks v1.");
+            // The second reply line, when present, replaces the host string given to the constructor
+            // in the display name.
+            if (lines.Length > 1) AdapterName = $"Astra @ {lines[1]}";
 
-        // Missing options fall back to 250 kbps and channel 1; the open request sends four
-        // newline-separated fields in this order: adapter hint, channel, protocol, baud.
-        int baudKbps = options.BaudKbps ?? 250;
-        AstraProtocol.WriteText(_stream, 3,
-            $"{_adapterHint}\n{options.Channel ?? 1}\n{protocol}\n{baudKbps}");
-        if (!Expect(130, out byte[] openReply))
-            throw new InvalidOperationException(
-                $"Astra host refused to open the adapter: {Encoding.UTF8.GetString(openReply)}");
+            // Missing options fall back to 250 kbps and channel 1; the open request sends four
+            // newline-separated fields in this order: adapter hint, channel, protocol, baud.
+            int baudKbps = options.BaudKbps ?? 250;
+            AstraProtocol.WriteText(_stream, 3,
+                $"{_adapterHint}\n{options.Channel ?? 1}\n{protocol}\n{baudKbps}");
+            if (!Expect(130, out byte[] openReply))
+                throw new InvalidOperationException(
+                    $"Astra host refused to open the adapter: {Encoding.UTF8.GetString(openReply)}");
+        }
+        catch
+        {
+            // A refused or cut-short connect closes its socket, so a retry starts with a fresh one.
+            Disconnect();
+            throw;
+        }
 
         // These are set only after the adapter opened, so a throw above leaves the link
-        // disconnected, though the TCP client stays assigned.
+        // disconnected. A fault of an earlier connection is cleared for the new one.
         Protocol = protocol;
         IsConnected = true;
         _stop = false;
+        _faultMessage = null;
         _reader = new Thread(ReadLoop) { IsBackground = true, Name = "Renbelia Astra reader" };
         _reader.Start();
     }

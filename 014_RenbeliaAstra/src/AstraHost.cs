@@ -294,15 +294,15 @@ public sealed class AstraHost : IDisposable
     }
 
     /// <summary>
-    /// Pushes adapter frames to the client until the session or the whole host stops. Writes share
-    /// the session's writeLock with replies.
+    /// Pushes adapter frames to the client until the session stops; a host Stop leaves running
+    /// sessions to their clients. Writes share the session's writeLock with replies.
     /// </summary>
     private void PumpFrames(IVehicleLink link, Stream stream, object writeLock, StrongBox<bool> stop)
     {
         int idle = 0;
         try
         {
-            while (!stop.Value && !_stop)
+            while (!stop.Value)
             {
                 if (!link.TryRead(out var f) || f is null)
                 {

@@ -74,9 +74,18 @@ public sealed class JsonOemFaultCatalog : IOemFaultCatalog
             AllowTrailingCommas = true,
         };
 
-        // A JSON literal null deserializes to null and is reported the same way as malformed text.
-        OemFile file = JsonSerializer.Deserialize<OemFile>(json, options)
-            ?? throw new InvalidDataException("Empty or invalid OEM catalog file.");
+        // A JSON literal null deserializes to null and is reported the same way as malformed text,
+        // which the serializer's JsonException is turned into.
+        OemFile file;
+        try
+        {
+            file = JsonSerializer.Deserialize<OemFile>(json, options)
+                ?? throw new InvalidDataException("Empty or invalid OEM catalog file.");
+        }
+        catch (JsonException ex)
+        {
+            throw new InvalidDataException("Malformed OEM catalog file: " + ex.Message, ex);
+        }
         if (string.IsNullOrWhiteSpace(file.Make))
         {
             throw new InvalidDataException("OEM catalog file has no 'make'.");

@@ -143,7 +143,7 @@ public static class SpnCatalog
         Def(171,  "Ambient Air Temperature", VehicleSystem.Cab, "°C"),
         Def(3480, "Aftertreatment 1 Fuel Rate", VehicleSystem.Aftertreatment, "L/h"),
         Def(3242, "Aftertreatment 1 Diesel Particulate Filter Intake Gas Temperature", VehicleSystem.Aftertreatment, "°C"),
-        Def(3250, "Aftertreatment 1 Diesel Particulate Filter Outlet Gas Temperature", VehicleSystem.Aftertreatment, "°C"),
+        Def(3250, "Aftertreatment 1 Diesel Particulate Filter Intermediate Gas Temperature", VehicleSystem.Aftertreatment, "°C"),
         Def(3609, "Aftertreatment 1 Diesel Particulate Filter Intake Pressure", VehicleSystem.Aftertreatment, "kPa"),
         Def(4794, "Aftertreatment 1 SCR Catalyst Reagent Consumption", VehicleSystem.Aftertreatment, "L"),
         Def(1634, "Calibration Verification Number", VehicleSystem.Engine, notes: "DM19 CVN"),

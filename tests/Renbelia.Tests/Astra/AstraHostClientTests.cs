@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Renbelia.Astra;
 using Renbelia.Core;
 using Renbelia.Recorder;
@@ -72,6 +74,38 @@ public sealed class AstraHostClientTests : IDisposable
         using var third = new AstraClient("127.0.0.1", host.BoundPort);
         third.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k);
         Assert.True(third.IsConnected);
+    }
+
+    [Fact]
+    public void AReconnectAfterTheHostHungUpReadsWithoutTheOldFault()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // Two sessions that welcome the client and open the adapter; the first one then hangs up.
+        var sessions = Task.Run(() =>
+        {
+            TcpClient? peer = null;
+            for (int i = 0; i < 2; i++)
+            {
+                peer?.Dispose();
+                peer = listener.AcceptTcpClient();
+                var stream = peer.GetStream();
+                AstraProtocol.TryRead(stream, out _, out _);
+                AstraProtocol.WriteText(stream, AstraProtocol.Welcome, "1\nbench");
+                AstraProtocol.TryRead(stream, out _, out _);
+                AstraProtocol.Write(stream, AstraProtocol.Ok);
+            }
+            return peer!;
+        });
+
+        using var client = new AstraClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        client.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k);
+        WaitFor(() => client.FaultMessage is not null);
+        client.Disconnect();
+        client.Connect(VehicleProtocol.J1939, LinkOptions.J1939_250k);
+
+        Assert.False(client.TryRead(out _));
+        sessions.Result.Dispose();
     }
 
     [Fact]

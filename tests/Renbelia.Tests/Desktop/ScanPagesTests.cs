@@ -123,6 +123,11 @@ public sealed class ScanPagesTests : IClassFixture<DemoScan>, IDisposable
     }
 
     [Fact]
+    public void A_hand_edited_oem_profile_with_a_syntax_error_is_refused_as_invalid_data()
+        => Assert.Throws<InvalidDataException>(() => JsonOemFaultCatalog.LoadFromJsonText(
+            """{ "make": "Cummins", "codes": [ { "oemCode": "FC 451", "spn": 157, "fmi": 3 ] }"""));
+
+    [Fact]
     public void Active_severity_follows_the_dm1_lamps_and_stored_severity_the_failure_category()
     {
         var pages = Replay(

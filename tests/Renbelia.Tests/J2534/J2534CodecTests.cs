@@ -70,6 +70,10 @@ public sealed class J2534CodecTests : IDisposable
         Assert.Null(bam.Accept(Id(0xFE, 0x0B), [1, 2, 3, 4, 5, 6, 7, 8], out transport));
         Assert.False(transport);
 
+        // A transfer whose first packet was lost never completes.
+        Assert.Null(bam.Accept(Id(0xEC, 0x0B), announce, out _));
+        Assert.Null(bam.Accept(Id(0xEB, 0x0B), [2, .. data[7..], 0xFF, 0xFF, 0xFF, 0xFF], out _));
+
         // 20 bytes cannot fit in 2 packets: no session opens, so the last packet completes nothing.
         Assert.Null(bam.Accept(Id(0xEC, 0x0B), [0x20, 20, 0, 2, 0xFF, 0xCA, 0xFE, 0x00], out _));
         Assert.Null(bam.Accept(Id(0xEB, 0x0B), [2, 1, 2, 3, 4, 5, 6, 7], out _));
