@@ -1,4 +1,4 @@
-// Stand-in for the Renbelia/Renmevia cloud service that 007_RenbeliaCloud talks to at HYPERDIAG_API
+// Stand-in for the Renbelia/Renmevia cloud service that Renbelia.Cloud talks to at HYPERDIAG_API
 // (LicenseClient, JobSync, ArtifactClient) and at AccountClient's base URL. The real service cannot be
 // had here, so this loopback HTTP server does that service's part for the calls the code makes:
 //
