@@ -17,7 +17,7 @@ public readonly record struct AftertreatmentStatus
     public static bool TryDecode(in J1939Message message, out AftertreatmentStatus status)
     {
         status = default;
-        if (message.Pgn != 64892u || message.Data.Length < 2)
+        if (message.Pgn != J1939Pgn.DpfControl1 || message.Data.Length < 2)
             return false;
 
         // Only the second byte is read: bits 0-1 passive, bits 2-3 active, bits 4-6 DPF. For

@@ -24,11 +24,11 @@ public sealed record DiagnosticMessage
     public DiagnosticCategory Category
         => MessagePgn switch
         {
-            65227 => DiagnosticCategory.PreviouslyActive,
-            65231 => DiagnosticCategory.Pending,
-            65236 => DiagnosticCategory.EmissionsActive,
-            64949 => DiagnosticCategory.EmissionsPreviouslyActive,
-            64896 => DiagnosticCategory.Permanent,
+            J1939Pgn.Dm2 => DiagnosticCategory.PreviouslyActive,
+            J1939Pgn.Dm6 => DiagnosticCategory.Pending,
+            J1939Pgn.Dm12 => DiagnosticCategory.EmissionsActive,
+            J1939Pgn.Dm23 => DiagnosticCategory.EmissionsPreviouslyActive,
+            J1939Pgn.Dm28 => DiagnosticCategory.Permanent,
             _ => DiagnosticCategory.Active,
         };
 
@@ -48,12 +48,12 @@ public static class DiagnosticMessageDecoder
     /// <summary>Whether the PGN is one of the six diagnostic message PGNs.</summary>
     public static bool IsDiagnosticMessagePgn(uint pgn)
         => pgn is
-            64896
-            or 64949
-            or 65226
-            or 65227
-            or 65231
-            or 65236;
+            J1939Pgn.Dm28
+            or J1939Pgn.Dm23
+            or J1939Pgn.Dm1
+            or J1939Pgn.Dm2
+            or J1939Pgn.Dm6
+            or J1939Pgn.Dm12;
 
     /// <summary>Parses a captured diagnostic message frame.</summary>
     public static bool TryDecode(in J1939Message message, out DiagnosticMessage decoded)

@@ -22,7 +22,7 @@ public readonly record struct DiagnosticReadiness
     {
         readiness = default;
         // At least eight bytes are required; anything beyond them is ignored.
-        if (message.Pgn != 65230u || message.Data.Length < 8)
+        if (message.Pgn != J1939Pgn.Dm5 || message.Data.Length < 8)
             return false;
 
         ReadOnlySpan<byte> d = message.Data;

@@ -28,7 +28,7 @@ public static class FreezeFrameDecoder
         frames = Array.Empty<FreezeFrame>();
         // Any other PGN returns false with frames set to an empty array, so callers never get a
         // null list.
-        if (message.Pgn != 64951u && message.Pgn != 65229u)
+        if (message.Pgn != J1939Pgn.Dm25 && message.Pgn != J1939Pgn.Dm4)
         {
             return false;
         }

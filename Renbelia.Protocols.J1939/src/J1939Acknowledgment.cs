@@ -20,7 +20,7 @@ public readonly record struct J1939Acknowledgment
         ack = default;
         // All 8 bytes are required even though bytes 2 and 3 are never read. A short frame leaves
         // ack at default and returns false.
-        if (message.Pgn != 59392u || message.Data.Length < 8)
+        if (message.Pgn != J1939Pgn.Acknowledgment || message.Data.Length < 8)
         {
             return false;
         }
