@@ -73,7 +73,7 @@ public sealed class AstraClient : IVehicleLink
         byte[] payload = new byte[8];
         BinaryPrimitives.WriteInt64BigEndian(payload, nonce);
         Volatile.Write(ref _probe, new Probe(nonce, Stopwatch.GetTimestamp()));
-        try { lock (_writeLock) AstraProtocol.Write(_stream, 7, payload); }
+        try { lock (_writeLock) AstraProtocol.Write(_stream, AstraProtocol.Ping, payload); }
         catch { /* a dead link surfaces through the reader thread's fault */ }
     }
 
@@ -89,12 +89,12 @@ public sealed class AstraClient : IVehicleLink
             _tcp.NoDelay = true;
             _stream = _tcp.GetStream();
 
-            AstraProtocol.WriteText(_stream, 1,
+            AstraProtocol.WriteText(_stream, AstraProtocol.Hello,
                 _token.Length > 0 ? $"Renbelia\n{_token}" : "Renbelia");
             // Message type 129 is the handshake reply and 131 a refusal; a refusal's payload is shown
             // as the error text, while an empty payload means the stream ended before any answer
             // arrived.
-            if (!Expect(129, out var reply))
+            if (!Expect(AstraProtocol.Welcome, out var reply))
                 throw new InvalidOperationException(reply.Length > 0
                     ? Encoding.UTF8.GetString(reply) : "Astra host did not answer the handshake.");
             string[] lines = Encoding.UTF8.GetString(reply).Split('\n');
@@ -110,9 +110,9 @@ public sealed class AstraClient : IVehicleLink
             // Missing options fall back to 250 kbps and channel 1; the open request sends four
             // newline-separated fields in this order: adapter hint, channel, protocol, baud.
             int baudKbps = options.BaudKbps ?? 250;
-            AstraProtocol.WriteText(_stream, 3,
+            AstraProtocol.WriteText(_stream, AstraProtocol.Open,
                 $"{_adapterHint}\n{options.Channel ?? 1}\n{protocol}\n{baudKbps}");
-            if (!Expect(130, out byte[] openReply))
+            if (!Expect(AstraProtocol.Ok, out byte[] openReply))
                 throw new InvalidOperationException(
                     $"Astra host refused to open the adapter: {Encoding.UTF8.GetString(openReply)}");
         }
@@ -140,8 +140,8 @@ public sealed class AstraClient : IVehicleLink
         while (AstraProtocol.TryRead(_stream!, out byte type, out payload))
         {
             if (type == wanted) return true;
-            if (type == 131) return false;
-            if (type == 132 && AstraProtocol.TryUnpackFrame(payload, out uint ts, out byte[] raw))
+            if (type == AstraProtocol.Error) return false;
+            if (type == AstraProtocol.Frame && AstraProtocol.TryUnpackFrame(payload, out uint ts, out byte[] raw))
                 _frames.Enqueue(new BusFrame { Captured = DateTimeOffset.UtcNow, AdapterTicks = ts,
                     AdapterMicros = ts, Protocol = Protocol, IsEcho = false, Raw = raw });
         }
@@ -157,12 +157,12 @@ public sealed class AstraClient : IVehicleLink
             // Disconnect disposes the stream, which then lands in the catch below.
             while (!_stop && AstraProtocol.TryRead(_stream!, out byte type, out byte[] payload))
             {
-                if (type == 135)
+                if (type == AstraProtocol.Pong)
                 {
                     RecordRoundTrip(payload);
                     continue;
                 }
-                if (type != 132) continue;
+                if (type != AstraProtocol.Frame) continue;
                 if (!AstraProtocol.TryUnpackFrame(payload, out uint ts, out byte[] raw)) continue;
                 _frames.Enqueue(new BusFrame { Captured = DateTimeOffset.UtcNow, AdapterTicks = ts,
                     AdapterMicros = ts, Protocol = Protocol, IsEcho = false, Raw = raw });
@@ -203,7 +203,7 @@ public sealed class AstraClient : IVehicleLink
         EnsureConnected();
         // The span is copied because it cannot be captured inside the lock statement.
         byte[] copy = message.ToArray();
-        lock (_writeLock) AstraProtocol.Write(_stream!, 4, copy);
+        lock (_writeLock) AstraProtocol.Write(_stream!, AstraProtocol.Send, copy);
     }
 
     public bool TryRead(out BusFrame? frame)
@@ -227,7 +227,7 @@ public sealed class AstraClient : IVehicleLink
         // The payload is 9 bytes: the source address, then the 64-bit name in little-endian order
         // (unlike the big-endian ping nonce).
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(1, 8), name);
-        lock (_writeLock) AstraProtocol.Write(_stream!, 5, data);
+        lock (_writeLock) AstraProtocol.Write(_stream!, AstraProtocol.ClaimAddress, data);
     }
 
     public void Disconnect()
@@ -235,7 +235,7 @@ public sealed class AstraClient : IVehicleLink
         _stop = true;
         // The goodbye message (type 6) is sent only while connected, and any failure is ignored
         // because the socket may already be gone.
-        try { if (_stream is not null && IsConnected) lock (_writeLock) AstraProtocol.Write(_stream, 6); }
+        try { if (_stream is not null && IsConnected) lock (_writeLock) AstraProtocol.Write(_stream, AstraProtocol.Close); }
         catch { /* already gone */ }
         IsConnected = false;
         try { _stream?.Dispose(); } catch { }

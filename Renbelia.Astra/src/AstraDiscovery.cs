@@ -50,10 +50,10 @@ public static class AstraDiscovery
             stream.WriteTimeout = (int)wait.TotalMilliseconds;
             // The "discovery" greeting tells the bridge to send only the hello reply and open no
             // adapter.
-            AstraProtocol.WriteText(stream, 1, token.Length > 0
+            AstraProtocol.WriteText(stream, AstraProtocol.Hello, token.Length > 0
                 ? $"Renbelia discovery\n{token}" : "Renbelia discovery");
             if (!AstraProtocol.TryRead(stream, out byte type, out byte[] payload)) return null;
-            if (type != 129) return null;     // not Astra — or not past its token judge
+            if (type != AstraProtocol.Welcome) return null;     // not Astra — or not past its token judge
             // version\nHostName\nAdapterSummary — tolerate missing lines rather than refusing such a host.
             string[] lines = Encoding.UTF8.GetString(payload).Split('\n');
             // A missing or unparsable version is reported as 0 instead of rejecting the host.
