@@ -33,7 +33,7 @@ public readonly record struct J1939Message
    /// <summary>True for the device's own transmissions being reflected back, where it echoes.</summary>
    public required bool IsEcho { get; init; }
 
-   public bool IsBroadcast => DestinationAddress == 255;
+   public bool IsBroadcast => DestinationAddress == J1939Address.Global;
 
    /// <summary>
    /// Maps a raw PGN field to a PGN proper: PDU1 (PF byte below 240) is destination-specific,
@@ -122,7 +122,7 @@ public readonly record struct J1939Message
    /// <summary>
    /// A Request (PGN 59904): three body bytes holding the PGN being asked for.
    /// </summary>
-   public static byte[] BuildRequest( uint requestedPgn, byte sourceAddress, byte destinationAddress = 255, byte priority = 6 )
+   public static byte[] BuildRequest( uint requestedPgn, byte sourceAddress, byte destinationAddress = J1939Address.Global, byte priority = 6 )
    {
       Span<byte> body = stackalloc byte[ 3 ];
       body[ 0 ] = (byte)( requestedPgn & 0xFF );
