@@ -40,7 +40,7 @@ public sealed class AstraClient : IVehicleLink
     /// </summary>
     private Probe? _probe;
 
-    public AstraClient(string host, int port = 47800, string adapterHint = "", string token = "")
+    public AstraClient(string host, int port = AstraProtocol.DefaultPort, string adapterHint = "", string token = "")
     {
         _host = host; _port = port; _adapterHint = adapterHint; _token = token;
         AdapterName = $"Astra @ {host}";

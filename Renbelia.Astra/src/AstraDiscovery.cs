@@ -27,12 +27,12 @@ public static class AstraDiscovery
     public static TimeSpan LocalTimeout { get; set; } = TimeSpan.FromMilliseconds(250);
 
     /// <summary>Probes the local machine's well-known bridge port.</summary>
-    public static AstraEndpoint? FindLocal(int port = 47800) =>
+    public static AstraEndpoint? FindLocal(int port = AstraProtocol.DefaultPort) =>
         Probe("127.0.0.1", port, LocalTimeout);
 
     /// <summary>Asks a specific host:port who it is, with its bridge token (empty for none).
     /// Returns null when the host is unreachable or is not speaking Astra.</summary>
-    public static AstraEndpoint? Probe(string host, int port = 47800,
+    public static AstraEndpoint? Probe(string host, int port = AstraProtocol.DefaultPort,
         TimeSpan? timeout = null, string token = "")
     {
         TimeSpan wait = timeout ?? TimeSpan.FromSeconds(2);

@@ -29,9 +29,8 @@ public static class ProductDetection
     /// <summary>A local Astra peer, if one is running here.</summary>
     public static AstraEndpoint? LocalAstra()
     {
-        // Any discovery failure counts as not running. The port is the literal 47800, the same
-        // value as AstraProtocol.DefaultPort.
-        try { return AstraDiscovery.FindLocal(47800); }
+        // Any discovery failure counts as not running.
+        try { return AstraDiscovery.FindLocal(AstraProtocol.DefaultPort); }
         catch { return null; }
     }
 
