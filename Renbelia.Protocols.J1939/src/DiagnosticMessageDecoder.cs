@@ -74,9 +74,9 @@ public static class DiagnosticMessageDecoder
         // The trouble codes run from byte 2 to the end, four bytes each.
         // Some messages pad the end with an unrelated trailing byte, so only walk while a full
         // four-byte code is left.
-        for (int offset = 2; offset + 4 <= payload.Length; offset += 4)
+        for (int offset = 2; offset + DiagnosticTroubleCode.SizeInBytes <= payload.Length; offset += DiagnosticTroubleCode.SizeInBytes)
         {
-            var code = DiagnosticTroubleCode.Decode(payload.Slice(offset, 4));
+            var code = DiagnosticTroubleCode.Decode(payload.Slice(offset, DiagnosticTroubleCode.SizeInBytes));
 
             // The "no faults" sentinel is not a real code - leave it out of the list.
             if (code.IsNoFaultPlaceholder)
