@@ -100,7 +100,7 @@ public sealed class AstraClient : IVehicleLink
             string[] lines = Encoding.UTF8.GetString(reply).Split('\n');
             // An unparsable first line is let through, and only a version that parses to something
             // other than 1 aborts the connection.
-            if (lines.Length > 0 && int.TryParse(lines[0], out int version) && version != 1)
+            if (lines.Length > 0 && int.TryParse(lines[0], out int version) && version != AstraProtocol.Version)
                 throw new InvalidOperationException(
                     $"Astra host speaks protocol v{version}; this build speaks v1.");
             // The second reply line, when present, replaces the host string given to the constructor
