@@ -63,16 +63,16 @@ public static class J1587Diagnostics
 
         // Clamp a count that overruns the payload: count 6 with 3 bytes present slices 3 bytes.
         int available = Math.Min(count, payload.Length - 1);
-        ReadOnlySpan<byte> resultArray = payload.Slice(1, available);
+        ReadOnlySpan<byte> codeBytes = payload.Slice(1, available);
 
         List<J1587DiagnosticCode> decoded = [];
         int offset = 0;
         // A code needs both its identifier and character byte. A lone trailing byte is dropped
         // without error.
-        while (offset + 1 < resultArray.Length)
+        while (offset + 1 < codeBytes.Length)
         {
-            byte identifierLow = resultArray[offset];
-            byte character = resultArray[offset + 1];
+            byte identifierLow = codeBytes[offset];
+            byte character = codeBytes[offset + 1];
             offset += 2;
 
             bool isStandard = (character & StandardCodeFlag) != 0;
@@ -80,9 +80,9 @@ public static class J1587Diagnostics
             byte? occurrenceCount = null;
             // When the count flag is set but the slice ends, the count is left null rather than
             // failing the decode.
-            if ((character & OccurrenceCountIncludedFlag) != 0 && offset < resultArray.Length)
+            if ((character & OccurrenceCountIncludedFlag) != 0 && offset < codeBytes.Length)
             {
-                occurrenceCount = resultArray[offset];
+                occurrenceCount = codeBytes[offset];
                 offset++;
             }
 
