@@ -44,16 +44,16 @@ public readonly record struct J1587Message
         // long yields empty Data.
         if (frame.Protocol != VehicleProtocol.J1708 || frame.Raw.Length <= layout.MidOffset) return false;
 
-        ReadOnlySpan<byte> payload = frame.Raw;
-        var data = new byte[payload.Length - layout.MidOffset - 1];
-        payload.Slice(layout.MidOffset + 1).CopyTo(data);
+        ReadOnlySpan<byte> raw = frame.Raw;
+        var data = new byte[raw.Length - layout.MidOffset - 1];
+        raw.Slice(layout.MidOffset + 1).CopyTo(data);
 
         message = new J1587Message
         {
-            Mid = payload[layout.MidOffset],
+            Mid = raw[layout.MidOffset],
             Data = data,
             TimestampMicros = frame.AdapterMicros,
-            IsEcho = layout.HasEchoByte && payload[4] != 0,
+            IsEcho = layout.HasEchoByte && raw[4] != 0,
         };
         return true;
     }
