@@ -328,10 +328,10 @@ public sealed class AstraHost : IDisposable
     private static (VehicleProtocol, int, int) ParseOpen(byte[] payload)
     {
         string[] p = Encoding.UTF8.GetString(payload).Split('\n');
-        int proto = p.Length > 2 && Enum.TryParse<VehicleProtocol>(p[2], out var pr) ? (int)pr : 0;
+        VehicleProtocol proto = p.Length > 2 && Enum.TryParse<VehicleProtocol>(p[2], out var pr) ? pr : 0;
         int kbps = p.Length > 3 && int.TryParse(p[3], out var k) ? k : 250;
         int channel = p.Length > 1 && int.TryParse(p[1], out var c) ? c : 1;
-        return ((VehicleProtocol)proto, kbps, channel);
+        return (proto, kbps, channel);
     }
 
     /// <summary>
