@@ -306,7 +306,7 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
-    // --- Window keys, workspace tabs and placement (MainWindow.xaml.cs) ----
+    // --- Window keys, workspace tabs and placement (MainWindow.KeysAndPlacement.cs) ----
 
     /// <summary>The open workspace tabs; the active one's page fills the workspace.</summary>
     public ObservableCollection<WorkspaceTab> Workspaces { get; } = [];
