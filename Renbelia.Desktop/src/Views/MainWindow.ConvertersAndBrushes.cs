@@ -55,15 +55,15 @@ public sealed class NonEmptyToBool : IValueConverter
 	/// sequence.
 	/// </summary>
 	public object Convert(
-		object? v,
-		Type t,
-		object? p,
-		CultureInfo c) => v is string s ? s.Length > 0 : v is System.Collections.ICollection col ? col.Count > 0 : v is not null;
+		object? value,
+		Type targetType,
+		object? parameter,
+		CultureInfo culture) => value is string s ? s.Length > 0 : value is System.Collections.ICollection col ? col.Count > 0 : value is not null;
 	public object ConvertBack(
-		object? v,
-		Type t,
-		object? p,
-		CultureInfo c) => throw new NotSupportedException();
+		object? value,
+		Type targetType,
+		object? parameter,
+		CultureInfo culture) => throw new NotSupportedException();
 }
 
 /// <summary>Looks up the application resource a key names: a NavigationItem's Icon to its geometry.</summary>
