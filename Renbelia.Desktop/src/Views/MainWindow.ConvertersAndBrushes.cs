@@ -47,7 +47,7 @@ public sealed class NonEmptyToBool : IValueConverter
 	/// This is a shared instance usable from code, which avoids allocating a new converter for each
 	/// use.
 	/// </summary>
-	public static readonly NonEmptyToBool I = new();
+	public static readonly NonEmptyToBool Instance = new();
 
 	/// <summary>
 	/// Strings are tested before ICollection, so an empty string gives false rather than counting
