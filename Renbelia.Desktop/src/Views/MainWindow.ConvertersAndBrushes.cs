@@ -225,7 +225,7 @@ public static class Brushes
 		var c2 = ((ISolidColorBrush)brush2).Color;
 		// Each channel, alpha included, is interpolated on its own and rounded to the nearest
 		// byte. At t = 0.5, channel values 0 and 255 give 128.
-		var c = Color.FromArgb((byte)ToHex(c1.A, c2.A, t), (byte)ToHex(c1.R, c2.R, t), (byte)ToHex(c1.G, c2.G, t), (byte)ToHex(c1.B, c2.B, t));
+		var c = Color.FromArgb((byte)Lerp(c1.A, c2.A, t), (byte)Lerp(c1.R, c2.R, t), (byte)Lerp(c1.G, c2.G, t), (byte)Lerp(c1.B, c2.B, t));
 		return new Avalonia.Media.Immutable.ImmutableSolidColorBrush(c);
 	}
 
@@ -233,5 +233,5 @@ public static class Brushes
 	/// The value always stays between a and b while t is within 0..1, so the byte cast cannot wrap.
 	/// A t outside that range would push it past 0..255.
 	/// </summary>
-	static int ToHex(byte a, byte b, double t) => (int)Math.Round(a + (b - a) * t);
+	static int Lerp(byte a, byte b, double t) => (int)Math.Round(a + (b - a) * t);
 }
