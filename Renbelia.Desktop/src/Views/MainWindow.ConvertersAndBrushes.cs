@@ -219,10 +219,10 @@ public static class Brushes
 	static IBrush FromHex(string hex) => new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.Parse(hex));
 
 	/// <summary>Linear mix of two solid brushes.</summary>
-	static IBrush Blend(IBrush brush, IBrush brush2, double t)
+	static IBrush Blend(IBrush from, IBrush to, double t)
 	{
-		var c1 = ((ISolidColorBrush)brush).Color;
-		var c2 = ((ISolidColorBrush)brush2).Color;
+		var c1 = ((ISolidColorBrush)from).Color;
+		var c2 = ((ISolidColorBrush)to).Color;
 		// Each channel, alpha included, is interpolated on its own and rounded to the nearest
 		// byte. At t = 0.5, channel values 0 and 255 give 128.
 		var c = Color.FromArgb((byte)Lerp(c1.A, c2.A, t), (byte)Lerp(c1.R, c2.R, t), (byte)Lerp(c1.G, c2.G, t), (byte)Lerp(c1.B, c2.B, t));
