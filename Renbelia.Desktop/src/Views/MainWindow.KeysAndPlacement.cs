@@ -41,10 +41,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            var shell = ViewModel as MainViewModel;
-
             // Stop every background process, including a running flash.
-            shell?.Shutdown();
+            ViewModel?.Shutdown();
         }
         catch { /* Closing never blocks on simulator shutdown. */ }
         // The base call stays outside the try, so it runs even if shutting down throws.
