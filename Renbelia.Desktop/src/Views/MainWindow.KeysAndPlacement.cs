@@ -119,12 +119,12 @@ public partial class MainWindow : Window
         // Ctrl+number focuses a tab; Ctrl+Shift+number opens a new one. Two
         // shortcuts for a tab otherwise means "the same shortcut does something else".
         if (e.KeyModifiers.HasFlag(KeyModifiers.Control) && ViewModel is MainViewModel sn
-            && TryPageTarget(e.Key, out var targetKey))
+            && TryPageTarget(e.Key, out var target))
         {
             // Shift was read before any branch, so Ctrl+Shift+number reaches this point with the
             // same key as Ctrl+number.
-            if (shift) sn.NewTabCommand.Execute(targetKey);
-            else sn.NavigateCommand.Execute(TargetForSlot((int)targetKey));
+            if (shift) sn.NewTabCommand.Execute(target);
+            else sn.NavigateCommand.Execute(TargetForSlot((int)target));
             e.Handled = true;
             return;
         }
