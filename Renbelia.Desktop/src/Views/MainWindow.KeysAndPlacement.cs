@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             // 360,120.
             Position = new PixelPoint((int)x, (int)y);
         }
-        catch { /* slice D-required graceful baseline. */ }
+        catch { /* Graceful baseline. */ }
     }
 
     /// <summary>
