@@ -221,7 +221,7 @@ public sealed class ScanSession : IDisposable
     {
         uint[] pgns =
         {
-            65227u, 65231u, 64896u, 65229u, 65230u, // DM2, DM6, DM28, DM4, DM5
+            J1939Pgn.Dm2, J1939Pgn.Dm6, J1939Pgn.Dm28, J1939Pgn.Dm4, J1939Pgn.Dm5,
             J1939Pgn.ComponentIdentification, J1939Pgn.SoftwareIdentification, J1939Pgn.VehicleIdentification,
             J1939Pgn.Dm19, // DM19 — calibration identification
             J1939Pgn.AddressClaimed, // every ECU answers with its NAME
@@ -401,9 +401,9 @@ public sealed class ScanSession : IDisposable
                 // was accepted — without it there is nothing at all to confirm the action worked.
                 J1939Acknowledgment ack = default;
                 if (J1939Acknowledgment.TryDecode(message, out ack)
-                    && ack.AcknowledgedPgn is 65228u or 65235u)   // DM3 or DM11
+                    && ack.AcknowledgedPgn is J1939Pgn.Dm3 or J1939Pgn.Dm11)
                 {
-                    var what = ack.AcknowledgedPgn == 65235u ? "active" : "stored";
+                    var what = ack.AcknowledgedPgn == J1939Pgn.Dm11 ? "active" : "stored";
                     StatusChanged?.Invoke($"SA {ack.SourceAddress} {ack.Describe()} clear of {what} codes");
                 }
                 return;
