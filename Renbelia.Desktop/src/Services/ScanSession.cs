@@ -230,7 +230,7 @@ public sealed class ScanSession : IDisposable
         {
             // Each request goes to the global address 0xFF from the tool's own address 0xFA at
             // priority 6, so every ECU that supports the PGN may answer.
-            byte[] request = J1939Message.BuildRequest(pgn, ScanToolAddress, 0xFF, 6);
+            byte[] request = J1939Message.BuildRequest(pgn, ScanToolAddress, J1939Address.Global, 6);
             try { link.Send(request, false); }
             catch (Exception)
             {
