@@ -57,7 +57,7 @@ public static class VehicleSourceCatalog
         }
 
         // A null result means no bridge was found, and the entry is simply left out.
-        var astra = AstraDiscovery.FindLocal(47800);
+        var astra = AstraDiscovery.FindLocal(AstraProtocol.DefaultPort);
         if (astra is not null)
             sources.Add(new VehicleSource
             {
