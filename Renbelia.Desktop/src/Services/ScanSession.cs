@@ -446,9 +446,8 @@ public sealed class ScanSession : IDisposable
         // Each diagnostic message replaces its whole list, so a code missing from the latest
         // message disappears from the display.
         bucket.Clear();
-        foreach (var raw in dm.Codes)
+        foreach (var code in dm.Codes)
         {
-            var code = raw;
             ResolvedFault resolved = _knowledge.Resolve(code, identity);
             // Active codes take their severity from the lamps the ECU reports, so every code in
             // one message shares it; other lists use the fault category.
