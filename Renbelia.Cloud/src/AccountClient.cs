@@ -107,7 +107,7 @@ public sealed class AccountClient
         // offline and keeps the stored session.
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            // Dead is dead — on any of these computers (plan section 32).
+            // Dead is dead — on any of these computers.
             SharedAccount.SignOut();
             return new SignInResult(false, "This session has ended. Sign in again.", null);
         }
@@ -154,7 +154,7 @@ public sealed class AccountClient
 
     /// <summary>
     /// Pulls only Renmevia's own session cookie out of a login response — never another
-    /// product's, never an analytics cookie it does not own (plan section 4.1).
+    /// product's, never an analytics cookie it does not own.
     /// </summary>
     private static string? ReadSessionCookie(HttpResponseMessage response)
     {
@@ -268,7 +268,7 @@ public sealed class AccountClient
     }
 }
 
-/// <summary>A result is a message and a flag, never a thrown exception (plan section 32).</summary>
+/// <summary>A result is a message and a flag, never a thrown exception.</summary>
 public sealed record SignInResult(bool Ok, string Message, AccountSession? Session);
 
 /// <summary>One evidence artifact to reserve against Renmevia's ledger.</summary>
