@@ -85,7 +85,7 @@ public static class ProductUpdates
     }
 
     /// <summary>
-    /// Is there something newer, and what? <see cref="ProductStatus.Latest"/> is the version the feed
+    /// Is there something newer, and what? <see cref="ProductStatus.AvailableVersion"/> is the version the feed
     /// offers; compare against <see cref="ProductUpdates.InstalledVersionOf"/>.
     /// </summary>
     public static async Task<ProductStatus> CheckAsync(string product, CancellationToken ct = default)
