@@ -75,10 +75,10 @@ public static class ProductUpdates
         if (!doc.RootElement.TryGetProperty("Assets", out var assets)) return null;
 
         Version? newest = null;
-        foreach (var a in assets.EnumerateArray())
+        foreach (var asset in assets.EnumerateArray())
         {
-            if (!a.TryGetProperty("Type", out var type) || type.GetString() != "Full") continue;
-            if (!a.TryGetProperty("Version", out var v) || !Version.TryParse(v.GetString(), out var parsed)) continue;
+            if (!asset.TryGetProperty("Type", out var type) || type.GetString() != "Full") continue;
+            if (!asset.TryGetProperty("Version", out var v) || !Version.TryParse(v.GetString(), out var parsed)) continue;
             if (newest is null || parsed > newest) newest = parsed;
         }
         return newest;
