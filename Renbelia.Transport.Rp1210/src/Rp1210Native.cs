@@ -188,14 +188,14 @@ internal sealed class Rp1210Native : IDisposable
     public (string ApiMajor, string ApiMinor, string DllMajor, string DllMinor) ReadVersion()
     {
         if (_readVersion == null) return ("", "", "", "");
-        var a = new StringBuilder(16);
-        var b = new StringBuilder(16);
-        var c = new StringBuilder(16);
-        var d = new StringBuilder(16);
+        var dllMajor = new StringBuilder(16);
+        var dllMinor = new StringBuilder(16);
+        var apiMajor = new StringBuilder(16);
+        var apiMinor = new StringBuilder(16);
         // The return value is void, so there is no failure signal. Whatever the driver wrote is
         // returned trimmed.
-        _readVersion(a, b, c, d);
-        return (c.ToString().Trim(), d.ToString().Trim(), a.ToString().Trim(), b.ToString().Trim());
+        _readVersion(dllMajor, dllMinor, apiMajor, apiMinor);
+        return (apiMajor.ToString().Trim(), apiMinor.ToString().Trim(), dllMajor.ToString().Trim(), dllMinor.ToString().Trim());
     }
 
     public string GetHardwareStatus(short clientId)
