@@ -72,7 +72,7 @@ public sealed class VehicleConditionsTracker
 
             switch (message.Pgn)
             {
-                case 61444 when message.Data.Length >= 5:
+                case J1939Pgn.ElectronicEngineController1 when message.Data.Length >= 5:
                 {
                     var raw = BinaryPrimitives.ReadUInt16LittleEndian(message.Data.AsSpan(3, 2));
                     // Raw values from 0xFE00 up leave the last good reading in place instead of
@@ -84,7 +84,7 @@ public sealed class VehicleConditionsTracker
                     }
                     break;
                 }
-                case 65265 when message.Data.Length >= 3:
+                case J1939Pgn.CruiseControlVehicleSpeed when message.Data.Length >= 3:
                 {
                     // Park brake state in bits 3-4 of the first byte, wheel-based vehicle
                     // speed in the two bytes after it.
@@ -108,13 +108,13 @@ public sealed class VehicleConditionsTracker
                 }
                 // The 0xFE check is part of the case guard, so error or not-available bytes skip
                 // the update. The byte is offset by −40 °C, so 130 gives 90 °C.
-                case 65262 when message.Data.Length >= 1 && message.Data[0] < 0xFE:
+                case J1939Pgn.EngineTemperature1 when message.Data.Length >= 1 && message.Data[0] < 0xFE:
                 {
                     _coolantTemp = message.Data[0] - 40.0;
                     _coolantMicros = message.TimestampMicros;
                     break;
                 }
-                case 61445 when message.Data.Length >= 4:
+                case J1939Pgn.ElectronicTransmissionController2 when message.Data.Length >= 4:
                 {
                     // Current gear, SPN 523, offset by -125 so 125 is neutral;
                     // 0xFE/0xFF are error/not available.
