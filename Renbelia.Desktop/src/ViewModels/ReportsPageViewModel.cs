@@ -33,7 +33,7 @@ namespace Renbelia.Desktop.ViewModels {
         private void GenerateReport() {
             if (Generator == null) return;
             // The outcome message is shown whether or not generation succeeded.
-            var outcome = Generator(); var (ok, message, path) = outcome;
+            var (ok, message, path) = Generator();
             StatusMessage = message;
             // Only a successful report replaces the last path, so a failure keeps the previous
             // report openable.
