@@ -113,8 +113,7 @@ public sealed partial class CalibrationPageViewModel : PageViewModel
     private async Task Save()
     {
         if (_image == null || SavePicker == null) return;
-        string? suggested = "calibration-modified.bin";
-        string? path = await SavePicker(suggested);
+        string? path = await SavePicker("calibration-modified.bin");
         if (path == null) return;
 
         try
