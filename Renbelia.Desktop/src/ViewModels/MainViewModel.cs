@@ -645,11 +645,11 @@ public partial class MainViewModel : ViewModelBase
 
     private static SyncFault ToSyncFault(FaultRowViewModel f, string category) => new(
         Spn: f.Spn,
-        Fmi: (int)f.Fmi,
+        Fmi: f.Fmi,
         Occurrences: f.OccurrenceCount,
         Category: category,
         Severity: f.Severity.ToString().ToLowerInvariant(),
-        SourceAddress: (int)f.SourceAddress,
+        SourceAddress: f.SourceAddress,
         EcuName: f.EcuName,
         Component: f.ComponentName,
         FailureMode: f.FailureMode,
