@@ -12,7 +12,7 @@ public sealed partial class LiveParameterViewModel : ViewModelBase
     /// <summary>
     /// Sparkline keeps the last 40 readings; older ones are dropped.
     /// </summary>
-    private const int History = 40;
+    private const int HistoryLength = 40;
     private const double SparkWidth = 132;
     private const double SparkHeight = 30;
 
@@ -69,7 +69,7 @@ public sealed partial class LiveParameterViewModel : ViewModelBase
         MinMax = $"min {_sessionMin:0.#}   max {_sessionMax:0.#}";
 
         _history.Enqueue(p.Value);
-        while (_history.Count > History)
+        while (_history.Count > HistoryLength)
         {
             _history.Dequeue();
         }
