@@ -45,29 +45,29 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         // Engine speed (PGN 61444) and engine temperatures, intake conditions and fuel rate.
         emitters.Add(new Emitter(20_000, 0, (micros, tick) =>
         {
-            ushort seconds = (ushort)((900 + Triangle(tick, 60, 500)) * 8); // 900..1400 rpm at 0.125 rpm/bit
-            byte[] data = { 0xF0, 0xFF, 0xFF, (byte)(seconds & 0xFF), (byte)(seconds >> 8), 0xFF, 0xFF, 0xFF };
+            ushort engineSpeed = (ushort)((900 + Triangle(tick, 60, 500)) * 8); // 900..1400 rpm at 0.125 rpm/bit
+            byte[] data = { 0xF0, 0xFF, 0xFF, (byte)(engineSpeed & 0xFF), (byte)(engineSpeed >> 8), 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 61444, 3, 0, 255, data);
         }));
         emitters.Add(new Emitter(1_000_000, 50_000, (micros, tick) =>
         {
-            byte liquid = (byte)(120 + Triangle(tick, 30, 8));  // 80..88 °C with a 40 °C offset
+            byte coolant = (byte)(120 + Triangle(tick, 30, 8));  // 80..88 °C with a 40 °C offset
             byte fuel = (byte)(125 - 25);                       // 60 °C
-            ushort intake = (ushort)((90 + 273) / 0.03125);     // 90 °C
-            byte[] data = { liquid, fuel, (byte)(intake & 0xFF), (byte)(intake >> 8), 0xFF, 0xFF, 0xFF, 0xFF };
+            ushort oil = (ushort)((90 + 273) / 0.03125);     // 90 °C
+            byte[] data = { coolant, fuel, (byte)(oil & 0xFF), (byte)(oil >> 8), 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 65262, 6, 0, 255, data);
         }));
         emitters.Add(new Emitter(500_000, 60_000, (micros, tick) =>
         {
-            byte intercooler = (byte)((380 + Triangle(tick, 20, 40)) / 4);
-            byte[] data = { 0xFF, 0xFF, 0xE1, intercooler, 0xFF, 0xFF, 0xFF, 0xFF };
+            byte oilPressure = (byte)((380 + Triangle(tick, 20, 40)) / 4);
+            byte[] data = { 0xFF, 0xFF, 0xE1, oilPressure, 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 65263, 6, 0, 255, data);
         }));
         emitters.Add(new Emitter(500_000, 70_000, (micros, tick) =>
         {
-            byte oil = (byte)((140 + Triangle(tick, 25, 60)) / 2); // raw 70..100
-            byte pressure = (byte)(85 + Triangle(tick, 40, 6));    // raw 85..91
-            byte[] data = { 0xFF, oil, pressure, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            byte boost = (byte)((140 + Triangle(tick, 25, 60)) / 2); // raw 70..100
+            byte manifoldTemperature = (byte)(85 + Triangle(tick, 40, 6)); // raw 85..91
+            byte[] data = { 0xFF, boost, manifoldTemperature, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 65270, 6, 0, 255, data);
         }));
         emitters.Add(new Emitter(1_000_000, 80_000, (micros, tick) =>
@@ -117,8 +117,8 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         emitters.Add(new Emitter(1_000_000, 410_000, (micros, _) => FrameBuilder.J1939(micros, 64892, 6, aftertreatmentSource, 255, new byte[] { 0x00, 0x20, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF })));
         emitters.Add(new Emitter(500_000, 420_000, (micros, tick) =>
         {
-            ushort regenMinutes = (ushort)(40 + Triangle(tick, 20, 20));
-            byte[] data = { 0xFF, 0xFF, 0xFF, 0xFF, (byte)(regenMinutes & 0xFF), (byte)(regenMinutes >> 8), 0xFF, 0xFF };
+            ushort differentialPressure = (ushort)(40 + Triangle(tick, 20, 20));
+            byte[] data = { 0xFF, 0xFF, 0xFF, 0xFF, (byte)(differentialPressure & 0xFF), (byte)(differentialPressure >> 8), 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 64946, 6, aftertreatmentSource, 255, data);
         }));
         emitters.Add(new Emitter(1_000_000, 430_000, (micros, tick) =>
@@ -128,8 +128,8 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         }));
         emitters.Add(new Emitter(500_000, 440_000, (micros, _) =>
         {
-            ushort percent = 18_976;
-            byte[] data = { 0xFF, 0xFF, (byte)(percent & 0xFF), (byte)(percent >> 8), 0xFF, 0xFF, 0xFF, 0xFF };
+            ushort dpfIntakeTemperature = 18_976;
+            byte[] data = { 0xFF, 0xFF, (byte)(dpfIntakeTemperature & 0xFF), (byte)(dpfIntakeTemperature >> 8), 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 64948, 6, aftertreatmentSource, 255, data);
         }));
         emitters.Add(new Emitter(1_000_000, 450_000, (micros, tick) =>
@@ -144,14 +144,14 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         }));
         emitters.Add(new Emitter(200_000, 470_000, (micros, tick) =>
         {
-            ushort kpa = (ushort)((320 + Triangle(tick, 50, 80) + 200) / 0.05);
-            byte[] data = { (byte)(kpa & 0xFF), (byte)(kpa >> 8), 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            ushort nox = (ushort)((320 + Triangle(tick, 50, 80) + 200) / 0.05);
+            byte[] data = { (byte)(nox & 0xFF), (byte)(nox >> 8), 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 61454, 6, aftertreatmentSource, 255, data);
         }));
         emitters.Add(new Emitter(200_000, 475_000, (micros, tick) =>
         {
-            ushort kpa = (ushort)((25 + Triangle(tick, 50, 10) + 200) / 0.05);
-            byte[] data = { (byte)(kpa & 0xFF), (byte)(kpa >> 8), 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            ushort nox = (ushort)((25 + Triangle(tick, 50, 10) + 200) / 0.05);
+            byte[] data = { (byte)(nox & 0xFF), (byte)(nox >> 8), 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
             return FrameBuilder.J1939(micros, 61455, 6, aftertreatmentSource, 255, data);
         }));
 
