@@ -20,9 +20,8 @@ public sealed class SyntheticJ1708Bus : ISyntheticBus
     public IEnumerable<BusFrame> Generate(TimeSpan duration)
     {
         List<Emitter> emitters = new();
-        foreach (byte captured in SyntheticVehicleFacts.ExpectedJ1587Mids)
+        foreach (byte mid in SyntheticVehicleFacts.ExpectedJ1587Mids)
         {
-            byte mid = captured; // closure copy
             (ushort Identifier, J1587IdentifierKind Kind, bool, byte, byte)[] faults = SyntheticVehicleFacts.J1587ActiveFaults[mid];
             emitters.Add(new Emitter(
                 1_000_000,

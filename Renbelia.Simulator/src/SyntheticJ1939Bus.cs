@@ -24,9 +24,8 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         List<Emitter> emitters = new();
 
         // Address claim (PGN 60928) from every expected source address.
-        foreach (byte captured in SyntheticVehicleFacts.ExpectedJ1939Addresses)
+        foreach (byte source in SyntheticVehicleFacts.ExpectedJ1939Addresses)
         {
-            byte source = captured; // closure copy
             emitters.Add(new Emitter(
                 5_000_000,
                 0,
@@ -36,9 +35,8 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         // DM1 active faults: engine, brakes, and empty lists from the fault-free addresses.
         emitters.Add(new Emitter(1_000_000, 100_000, (micros, _) => FrameBuilder.J1939(micros, 65226,  6, 0,  255, FrameBuilder.DiagnosticPayload(0x14, SyntheticVehicleFacts.EngineActiveFaults))));
         emitters.Add(new Emitter(1_000_000, 150_000, (micros, _) => FrameBuilder.J1939(micros, 65226,  6, 11, 255, FrameBuilder.DiagnosticPayload(0x04, SyntheticVehicleFacts.BrakeActiveFaults))));
-        foreach (byte captured in SyntheticVehicleFacts.J1939AddressesWithoutFaults)
+        foreach (byte source in SyntheticVehicleFacts.J1939AddressesWithoutFaults)
         {
-            byte source = captured; // closure copy
             emitters.Add(new Emitter(1_000_000, 200_000, (micros, _) => FrameBuilder.J1939(micros, 65226, 6, source, 255, FrameBuilder.DiagnosticPayload(0x00, System.Array.Empty<(uint, byte, byte)>()))));
         }
 
