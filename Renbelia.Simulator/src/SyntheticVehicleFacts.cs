@@ -84,11 +84,11 @@ public static class SyntheticVehicleFacts
     public static readonly byte[] ExpectedJ1587Mids = [0x80, 0x82, 0x88];
 
     /// <summary>J1587 engine (MID 128) faults: SID 1 FMI 3 OC 5 active, PID 100 FMI 1 OC 1 inactive.</summary>
-    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[] J1587EngineFaults =
+    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte Fmi)[] J1587EngineFaults =
         [(1, J1587IdentifierKind.SubsystemId, false, 5, 3), (100, J1587IdentifierKind.ParameterId, true, 1, 1)];
 
     /// <summary>J1587 brake (MID 136) faults: SID 7 FMI 2 OC 4 active.</summary>
-    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[] J1587BrakeFaults =
+    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte Fmi)[] J1587BrakeFaults =
         [(7, J1587IdentifierKind.SubsystemId, false, 4, 2)];
 
     /// <summary>
@@ -101,7 +101,7 @@ public static class SyntheticVehicleFacts
     public static readonly byte[] J1587MidsWithoutFaults = [0x82];
 
     /// <summary>The PID 194 fault list of each MID in <see cref="ExpectedJ1587Mids"/>.</summary>
-    public static readonly IReadOnlyDictionary<byte, (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[]> J1587ActiveFaults =
+    public static readonly IReadOnlyDictionary<byte, (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte Fmi)[]> J1587ActiveFaults =
         new Dictionary<byte, (ushort, J1587IdentifierKind, bool, byte, byte)[]>
         {
             [J1587EngineMid] = J1587EngineFaults,
@@ -110,6 +110,6 @@ public static class SyntheticVehicleFacts
         };
 
     /// <summary>Transmission (MID 130) stored faults, sent inactive: PID 191 FMI 2 OC 1.</summary>
-    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag)[] J1587Mid130Stored =
+    public static readonly (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte Fmi)[] J1587Mid130Stored =
         [(191, J1587IdentifierKind.ParameterId, true, 1, 2)];
 }

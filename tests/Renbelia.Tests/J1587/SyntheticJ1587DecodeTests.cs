@@ -6,7 +6,7 @@ namespace Renbelia.Tests.J1587;
 
 public sealed class SyntheticJ1587DecodeTests
 {
-    private static IEnumerable<(byte Mid, (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte MissingComponentFlag) Fault)> Facts(bool j1708)
+    private static IEnumerable<(byte Mid, (ushort Raw, J1587IdentifierKind Kind, bool IsInactive, byte OccurrenceCount, byte Fmi) Fault)> Facts(bool j1708)
     {
         if (!j1708)
         {
@@ -41,7 +41,7 @@ public sealed class SyntheticJ1587DecodeTests
         }
 
         var expected = new SortedSet<string>(Facts(j1708).Select(x =>
-            $"{x.Mid} {x.Fault.Raw} {x.Fault.Kind} FMI {x.Fault.MissingComponentFlag} x{x.Fault.OccurrenceCount} inactive={x.Fault.IsInactive}"));
+            $"{x.Mid} {x.Fault.Raw} {x.Fault.Kind} FMI {x.Fault.Fmi} x{x.Fault.OccurrenceCount} inactive={x.Fault.IsInactive}"));
         Assert.Equal(expected, decoded);
         Assert.Contains(decoded, d => d.EndsWith("inactive=True"));
         Assert.Equal(SyntheticVehicleFacts.ExpectedJ1587Mids.Order(), midsSeen.Order());
