@@ -105,7 +105,7 @@ internal static class FrameBuilder
             entries.Add(control);
             entries.Add(oc);
         }
-        return Frame(194, entries);
+        return Frame(J1587Diagnostics.DiagnosticPid, entries);
     }
 
     private static byte[] Frame(byte pid, List<byte> data)

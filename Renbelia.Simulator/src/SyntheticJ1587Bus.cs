@@ -1,4 +1,5 @@
 using Renbelia.Core;
+using Renbelia.Protocols.J1587;
 
 namespace Renbelia.Simulator;
 
@@ -38,7 +39,7 @@ public sealed class SyntheticJ1587Bus : ISyntheticBus
                 FrameBuilder.Pid194Payload(SyntheticVehicleFacts.J1587BrakeFaults))),
         // Transmission controller (MID 130): empty fault list.
         new Emitter(1_000_000, 200_000,
-            (t, _) => FrameBuilder.J1708(t, SyntheticVehicleFacts.J1587TransmissionMid, [194, 0b00000000])),
+            (t, _) => FrameBuilder.J1708(t, SyntheticVehicleFacts.J1587TransmissionMid, [J1587Diagnostics.DiagnosticPid, 0b00000000])),
         // 10 Hz engine speed: PID 190, 0.25 rpm/bit.
         new Emitter(100_000, 0, (t, tick) =>
         {

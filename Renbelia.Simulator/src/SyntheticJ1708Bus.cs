@@ -35,7 +35,7 @@ public sealed class SyntheticJ1708Bus : ISyntheticBus
         emitters.Add(new Emitter(
             30_000_000,
             150_000,
-            (micros, _) => FrameBuilder.J1708(micros, 130, FrameBuilder.Pid194Payload(SyntheticVehicleFacts.J1587Mid130Stored))));
+            (micros, _) => FrameBuilder.J1708(micros, SyntheticVehicleFacts.J1587TransmissionMid, FrameBuilder.Pid194Payload(SyntheticVehicleFacts.J1587Mid130Stored))));
         return SyntheticJ1939Bus.Run(emitters, duration, VehicleProtocol.J1708);
     }
 }

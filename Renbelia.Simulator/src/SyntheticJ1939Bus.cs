@@ -33,8 +33,8 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         }
 
         // DM1 active faults: engine, brakes, and empty lists from the fault-free addresses.
-        emitters.Add(new Emitter(1_000_000, 100_000, (micros, _) => FrameBuilder.J1939(micros, 65226,  6, 0,  255, FrameBuilder.DiagnosticPayload(0x14, SyntheticVehicleFacts.EngineActiveFaults))));
-        emitters.Add(new Emitter(1_000_000, 150_000, (micros, _) => FrameBuilder.J1939(micros, 65226,  6, 11, 255, FrameBuilder.DiagnosticPayload(0x04, SyntheticVehicleFacts.BrakeActiveFaults))));
+        emitters.Add(new Emitter(1_000_000, 100_000, (micros, _) => FrameBuilder.J1939(micros, 65226,  6, 0,  255, FrameBuilder.DiagnosticPayload(SyntheticVehicleFacts.EngineLampByte, SyntheticVehicleFacts.EngineActiveFaults))));
+        emitters.Add(new Emitter(1_000_000, 150_000, (micros, _) => FrameBuilder.J1939(micros, 65226,  6, 11, 255, FrameBuilder.DiagnosticPayload(SyntheticVehicleFacts.BrakeLampByte, SyntheticVehicleFacts.BrakeActiveFaults))));
         foreach (byte source in SyntheticVehicleFacts.J1939AddressesWithoutFaults)
         {
             emitters.Add(new Emitter(1_000_000, 200_000, (micros, _) => FrameBuilder.J1939(micros, 65226, 6, source, 255, FrameBuilder.DiagnosticPayload(0x00, System.Array.Empty<(uint, byte, byte)>()))));
@@ -90,7 +90,7 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         // Engine stored faults (PGN 65227).
         emitters.Add(new Emitter(1_000_000, 250_000, (micros, _) => FrameBuilder.J1939(micros, 65227, 6, 0, 255, FrameBuilder.DiagnosticPayload(0x00, SyntheticVehicleFacts.EngineStoredFaults))));
         // Engine permanent faults (PGN 64896).
-        emitters.Add(new Emitter(1_000_000, 260_000, (micros, _) => FrameBuilder.J1939(micros, 64896, 6, 0, 255, FrameBuilder.DiagnosticPayload(0x14, SyntheticVehicleFacts.EnginePermanentFaults))));
+        emitters.Add(new Emitter(1_000_000, 260_000, (micros, _) => FrameBuilder.J1939(micros, 64896, 6, 0, 255, FrameBuilder.DiagnosticPayload(SyntheticVehicleFacts.EngineLampByte, SyntheticVehicleFacts.EnginePermanentFaults))));
         // Engine pending faults (PGN 65231).
         emitters.Add(new Emitter(1_000_000, 270_000, (micros, _) => FrameBuilder.J1939(micros, 65231, 6, 0, 255, FrameBuilder.DiagnosticPayload(0x00, SyntheticVehicleFacts.EnginePendingFaults))));
 
@@ -111,7 +111,7 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         emitters.Add(new Emitter(2_000_000, 380_000, (micros, _) => FrameBuilder.J1939(micros, 65230, 6, 0, 255, new byte[] { 0x02, 0x02, 0x13, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF })));
         emitters.Add(new Emitter(2_000_000, 400_000, (micros, _) => FrameBuilder.J1939(micros, 65229, 6, 0, 255, new byte[] { 0x04, 0xB3, 0x0C, 0x02, 0x05, 0xE0, 0x15, 0x64, 0x37 })));
         // Aftertreatment (source 61): DPF control, regeneration timing, and gas and fluid measurements.
-        byte aftertreatmentSource = 61;
+        byte aftertreatmentSource = SyntheticVehicleFacts.J1939AftertreatmentAddress;
         emitters.Add(new Emitter(1_000_000, 410_000, (micros, _) => FrameBuilder.J1939(micros, 64892, 6, aftertreatmentSource, 255, new byte[] { 0x00, 0x20, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF })));
         emitters.Add(new Emitter(500_000, 420_000, (micros, tick) =>
         {
@@ -163,7 +163,7 @@ public sealed class SyntheticJ1939Bus : ISyntheticBus
         byte industryGroup = address switch { 0 => 0, 3 => 3, 11 => 9, 61 => 61, _ => 255 };
         ulong name = 0;
         name |= (uint)(0x1000 + address) & 0x1FFFFF; // Identity number
-        name |= 0x2AAUL << 21;                       // Manufacturer code
+        name |= (ulong)SyntheticVehicleFacts.SyntheticManufacturerCode << 21; // Manufacturer code
         name |= (ulong)industryGroup << 40;
         name |= 0x1UL << 60;
         name |= 0x8UL << 60;                         // Arbitrary address capable
