@@ -35,71 +35,71 @@ public sealed class LiveParameterDecoder
         // empty list.
         switch (message.Pgn)
         {
-            case 61444: // EEC1: actual torque, engine speed
+            case J1939Pgn.ElectronicEngineController1: // EEC1: actual torque, engine speed
                 // Example: raw 200 gives 200 × 1 − 125 = 75 %. Raw 0xFE or 0xFF yields no reading.
                 Add(list, 513, ByteOffset(data, 2, -125, 1), ts);   // Actual Engine %Torque
                 // Reads bytes 3–4 little-endian. Example: 0x20, 0x4E gives 0x4E20 = 20000, and
                 // 20000 × 0.125 = 2500 rpm.
                 Add(list, 190, TwoByte(data, 3, 0.125), ts);         // Engine Speed (rpm)
                 break;
-            case 61443: // EEC2: accelerator pedal, engine load
+            case J1939Pgn.ElectronicEngineController2: // EEC2: accelerator pedal, engine load
                 Add(list, 91, ByteScaled(data, 1, 0.4), ts);
                 Add(list, 92, ByteScaled(data, 2, 1), ts);
                 break;
-            case 65262: // ET1: coolant / fuel temp, oil temp
+            case J1939Pgn.EngineTemperature1: // ET1: coolant / fuel temp, oil temp
                 Add(list, 110, ByteOffset(data, 0, -40, 1), ts);
                 Add(list, 174, ByteOffset(data, 1, -40, 1), ts);
                 // Example: raw 0x2B20 = 11040 gives 11040 × 0.03125 − 273 = 72 °C.
                 Add(list, 175, TwoByteOffset(data, 2, 0.03125, -273), ts);
                 break;
-            case 65263: // EFL/P1: oil pressure, oil level
+            case J1939Pgn.EngineFluidLevelPressure1: // EFL/P1: oil pressure, oil level
                 Add(list, 100, ByteScaled(data, 3, 4), ts);
                 Add(list, 98, ByteScaled(data, 2, 0.4), ts);
                 break;
-            case 65270: // IC1: boost (MAP), intake manifold temp
+            case J1939Pgn.InletExhaustConditions1: // IC1: boost (MAP), intake manifold temp
                 Add(list, 102, ByteScaled(data, 1, 2), ts);
                 Add(list, 105, ByteOffset(data, 2, -40, 1), ts);
                 break;
-            case 65266: // LFE: fuel rate
+            case J1939Pgn.FuelEconomy: // LFE: fuel rate
                 Add(list, 183, TwoByte(data, 0, 0.05), ts);
                 break;
-            case 65265: // CCVS: vehicle speed
+            case J1939Pgn.CruiseControlVehicleSpeed: // CCVS: vehicle speed
                 // Reads bytes 1–2 at 1/256 km/h per bit. Example: raw 0x5000 = 20480 gives 20480 /
                 // 256 = 80 km/h.
                 Add(list, 84, TwoByte(data, 1, 1d / 256d), ts);
                 break;
-            case 64946: // DPF differential pressure
+            case J1939Pgn.Aftertreatment1IntermediateGas: // DPF differential pressure
                 Add(list, 3251, TwoByte(data, 4, 0.1), ts);
                 break;
-            case 64948: // DPF intake temps
+            case J1939Pgn.Aftertreatment1IntakeGas2: // DPF intake temps
                 Add(list, 3241, TwoByteOffset(data, 0, 0.03125, -273), ts);
                 Add(list, 3242, TwoByteOffset(data, 2, 0.03125, -273), ts);
                 break;
-            case 64947: // DPF outlet gas temperature
+            case J1939Pgn.Aftertreatment1OutletGas2: // DPF outlet gas temperature
                 Add(list, 3246, TwoByteOffset(data, 2, 0.03125, -273), ts);
                 break;
-            case 64891: // DPF soot + ash loads
+            case J1939Pgn.Aftertreatment1Service1: // DPF soot + ash loads
                 Add(list, 3719, ByteScaled(data, 0, 1), ts);
                 Add(list, 3720, ByteScaled(data, 1, 1), ts);
                 break;
-            case 65110: // DEF tank level + temperature
+            case J1939Pgn.Aftertreatment1DefTank1: // DEF tank level + temperature
                 Add(list, 1761, ByteScaled(data, 0, 0.4), ts);
                 Add(list, 3031, ByteOffset(data, 1, -40, 1), ts);
                 break;
-            case 64830: // SCR in/out gas temperatures
+            case J1939Pgn.Aftertreatment1ScrExhaustTemp1: // SCR in/out gas temperatures
                 Add(list, 4360, TwoByteOffset(data, 0, 0.03125, -273), ts);
                 // The outlet value starts at byte 3, so byte 2 is skipped.
                 Add(list, 4363, TwoByteOffset(data, 3, 0.03125, -273), ts);
                 break;
-            case 64878: // SCR conversion efficiency
+            case J1939Pgn.Aftertreatment1ScrService1: // SCR conversion efficiency
                 Add(list, 4364, ByteScaled(data, 4, 0.4), ts);
                 break;
-            case 61454: // NOx intake (SPN 3216)
+            case J1939Pgn.Aftertreatment1IntakeGas1: // NOx intake (SPN 3216)
                 // Example: raw 5000 gives 5000 × 0.05 − 200 = 50 ppm. The offset lets the result
                 // go negative.
                 Add(list, 3216, TwoByteOffset(data, 0, 0.05, -200), ts);
                 break;
-            case 61455: // NOx outlet (SPN 3226)
+            case J1939Pgn.Aftertreatment1OutletGas1: // NOx outlet (SPN 3226)
                 Add(list, 3226, TwoByteOffset(data, 0, 0.05, -200), ts);
                 break;
         }
