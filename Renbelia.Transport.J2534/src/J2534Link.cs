@@ -100,7 +100,7 @@ public sealed class J2534Link : IVehicleLink
         _echoWanted = options.EchoTransmitted;
 
         var openRc = _api.Open(out _deviceId);
-        Throw(openRc, "PassThruOpen");
+        ThrowIfFailed(openRc, "PassThruOpen");
 
         // 250 kbit/s unless the options say otherwise; J2534-1 expresses baud in bits per second.
         var baud = (uint)((options.BaudKbps ?? 250) * 1000);
@@ -144,7 +144,7 @@ public sealed class J2534Link : IVehicleLink
                                            in mask, in pattern, out _);
         // Filter or later failures throw with _connected still false; the device and library stay
         // open until Disconnect or Dispose, which still run because _api is set.
-        Throw(filterRc, "PassThruStartMsgFilter");
+        ThrowIfFailed(filterRc, "PassThruStartMsgFilter");
 
         var (firmware, dllVersion, _) = _api.ReadVersion(_deviceId);
         FirmwareVersion = firmware;
@@ -208,7 +208,7 @@ public sealed class J2534Link : IVehicleLink
             EnsureConnected();
             // The 100 ms write timeout is spent while holding the lock, so reads wait behind a
             // slow transmit.
-            Throw(_api!.WriteMessage(_channelId, in tx, timeoutMs: 100), "PassThruWriteMsgs");
+            ThrowIfFailed(_api!.WriteMessage(_channelId, in tx, timeoutMs: 100), "PassThruWriteMsgs");
         }
     }
 
@@ -317,7 +317,7 @@ public sealed class J2534Link : IVehicleLink
     /// <summary>
     /// ERR_SUCCESS passes silently; any other code becomes an exception naming the failing call.
     /// </summary>
-    private static void Throw(int rc, string call)
+    private static void ThrowIfFailed(int rc, string call)
     {
         if (rc != J2534Error.ERR_SUCCESS)
         {
