@@ -27,8 +27,8 @@ internal static class Program
         if (args.Length == 1 && args[0] == "--list")
         {
             Console.WriteLine((Environment.Is64BitProcess ? "x64" : "x86") + " broker");
-            foreach (var d in Rp1210Registry.Enumerate())
-                Console.WriteLine($"  {d.ApiName}  {d.VendorName}  RP1210{d.RpVersion}  {(d.Has64BitDll ? "x64" : "x86-only")}");
+            foreach (var a in Rp1210Registry.Enumerate())
+                Console.WriteLine($"  {a.ApiName}  {a.VendorName}  RP1210{a.RpVersion}  {(a.Has64BitDll ? "x64" : "x86-only")}");
             return 0;
         }
         if (args.Length != 1)
