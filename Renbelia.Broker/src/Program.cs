@@ -180,10 +180,9 @@ internal static class Program
                 continue;
             }
             idle = 0;
-            byte[] send = frame.Raw;
             try
             {
-                WriteLocked(pipe, () => BrokerProtocol.Write(pipe, BrokerProtocol.Frame, send));
+                WriteLocked(pipe, () => BrokerProtocol.Write(pipe, BrokerProtocol.Frame, frame.Raw));
             }
             catch (IOException) { break; }     // pipe gone: peer exited
         }
