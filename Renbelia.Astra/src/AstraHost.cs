@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Renbelia.Core;
 
@@ -349,15 +350,5 @@ public sealed class AstraHost : IDisposable
         if (_disposed) return;
         _disposed = true;
         Stop();
-    }
-
-    private sealed class StrongBox<T>
-    {
-        public T Value;
-
-        public StrongBox(T value)
-        {
-            Value = value;
-        }
     }
 }
